@@ -1,0 +1,11 @@
+namespace PathMaster 
+{
+
+/// <summary>
+/// Логика взаимодействия для App.xaml
+/// </summary>
+public partial class App 
+{
+
+}
+}
