@@ -7,7 +7,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using static PathMaster.GCodeProcessor.GCodeProcessor;
 
 namespace PathMaster 
 {

@@ -6,7 +6,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Runtime.ConstrainedExecution;
-using static PathMaster.GCodeProcessor.GCodeProcessor;
 using System.Data;
 using static System.Net.Mime.MediaTypeNames;
 

@@ -2,7 +2,6 @@
  * Builds a 256-entry lookup table once per instance and uses it to checksum the first len bytes of
  * a buffer.
  */
-using static PathMaster.GCodeProcessor.GCodeProcessor;
 
 namespace PathMaster 
 {
