@@ -20,7 +20,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using OpenTK.Mathematics;
-using PathMaster.GCodeProcessor;
 using Jace;
 
 namespace PathMaster 

@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Reflection;
 using System.Windows;
-using static PathMaster.GCodeProcessor.GCodeProcessor;
 
 namespace PathMaster 
 {

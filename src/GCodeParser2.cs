@@ -19,7 +19,7 @@ public class GCodeParser2
 
         for (int i = 0; i < MainWindow.file_lines_count; i++)
         {
-            ReadOnlySpan<char> line = EfficientFileReader.GetLineForTrajectory(i);
+            ReadOnlySpan<char> line = MainWindow.GetLine(i, true);
             // Clearing before every line keeps words from carrying over; it resets values and
             // counts but keeps the code arrays.
             command.Clear();

@@ -136,6 +136,14 @@ namespace PathMaster
             // it once the controller connects.
             firmware_manager = new FirmwareManager(active_controller);
             WaitForUpdate();
+
+            // A tick that is still searching or connecting makes the next one skip.
+            connect_timer = new System.Threading.Timer(state =>
+            {
+                if (!Monitor.TryEnter(connect_lock)) return;
+                try { ConnectTimerTick(state); }
+                finally { Monitor.Exit(connect_lock); }
+            }, null, 0, 200);
         }
 
         /// <summary>
@@ -260,6 +268,11 @@ namespace PathMaster
             }
             if (conn_status == CS.Connected)
                 active_controller.SendPing();
+            if (conn_status == CS.Connected && need_to_send_settings)
+            {
+                active_controller.SendSettings();
+                need_to_send_settings = false;
+            }
             UI.UpdateStatusLine();
         }
 
@@ -694,6 +707,17 @@ namespace PathMaster
 
         #region ==== Обработка нажатий кнопок запуска MDI ====
 
+        /// <summary>
+        /// Enter in the MDI box runs the typed lines; the text stays for another run.
+        /// </summary>
+        private async void MDI_TB_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter)
+                return;
+            e.Handled = true;
+            await ExecuteMDICommands();
+        }
+
         private async Task ExecuteMDICommands()
         {
 
@@ -717,6 +741,7 @@ namespace PathMaster
                     MachineState temp_state = machine.Copy(true);
                     await ParseAndExecuteLine(command, temp_state);
                     machine = temp_state;
+                    machine.real_machine = true;
                     UI.UpdateCoords();
                     Update3D();
                 }
@@ -814,6 +839,35 @@ namespace PathMaster
         }
 
         private static bool FileOpened { get => !string.IsNullOrEmpty(file_name); }
+
+        /// <summary>
+        /// Fills the controller or display buffer with count blocks of BLOCK_SIZE lines, starting
+        /// at the block that holds line, read from the byte position ParseFile recorded for that
+        /// block. A line outside the indexed part of the file leaves the buffers as they are.
+        /// </summary>
+        private static void LoadLinesToBuffer(int line, bool for_controller, int count)
+        {
+            int block = line / BLOCK_SIZE;
+            if (line < 0 || line >= file_lines_count || block >= lines_pos_list.Count)
+                return;
+
+            List<string> lines = new(count * BLOCK_SIZE);
+            using (FileStream fs = new(file_name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                fs.Position = lines_pos_list[block];
+                using StreamReader reader = new(fs);
+                while (lines.Count < count * BLOCK_SIZE && reader.ReadLine() is { } text)
+                    lines.Add(text);
+            }
+
+            List<string> buffer = for_controller ? controller_buffer : display_buffer;
+            buffer.Clear();
+            buffer.AddRange(lines);
+            if (for_controller)
+                controller_buffer_first_line = block * BLOCK_SIZE;
+            else
+                display_buffer_first_line = block * BLOCK_SIZE;
+        }
 
         #endregion
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using static PathMaster.SettingsWindow;
 
 namespace PathMaster
 {
@@ -939,6 +940,7 @@ namespace PathMaster
             MachineSettings.panel_main_height = MainGrid.RowDefinitions[1].ActualHeight;
             MachineSettings.panel_buttons_height = MainGrid.RowDefinitions[2].ActualHeight;
 
+            connect_timer?.Dispose();
             Disconnect();
 
             Offsets.SaveToFile();

@@ -8,7 +8,6 @@
  * Update_SPOFields. Most handlers end by moving focus to focus_rect and refreshing UI blocks,
  * coordinates and the 3D view.
  */
-using PathMaster.GCodeViewer;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

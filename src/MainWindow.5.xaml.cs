@@ -258,19 +258,6 @@ namespace PathMaster
         internal Button ButtonF12;
 
         /// <summary>
-        /// Stores this window in Instance, then builds the element tree; the fields are usable only
-        /// after this returns.
-        /// </summary>
-        public MainWindow()
-        {
-            // Instance is assigned before the tree is built, so code raised during the build, such
-            // as the Initialized handler that fires at EndInit, can already reach this window
-            // through it.
-            Instance = this;
-            InitializeComponent();
-        }
-
-        /// <summary>
         /// Creates every element in code. The name scope must exist before the first Named call,
         /// because RegisterName on a FrameworkElement needs a scope to register into. BeginInit and
         /// EndInit bracket the build, so Initialized, subscribed here after BeginInit, is raised
@@ -322,9 +309,9 @@ namespace PathMaster
         private void BuildTopGrid()
         {
             TopGrid = Place(MainGrid, Named(new Grid(), "TopGrid"), 0, 0, 5);
-            // One auto row and two equal star columns, so the menu and Status_TB each get half the
-            // bar's width.
-            DefineGrid(TopGrid, 1, 2);
+            // One auto row and three equal star columns: the menu and Status_TB take the first two.
+            // The layout code sizes the three as the left, centre and right panel widths.
+            DefineGrid(TopGrid, 1, 3);
 
             var menu = Place(TopGrid, new Menu(), 0, 0);
 
@@ -384,7 +371,7 @@ namespace PathMaster
         /// </summary>
         private void BuildCenter()
         {
-            focus_rect = Place(MainGrid, Named(new Rectangle(), "focus_rect"), 1, 2);
+            focus_rect = Place(MainGrid, Named(new Rectangle { Focusable = true }, "focus_rect"), 1, 2);
 
             // With Stretch alignment on both axes and a width of 5 in a tall row, GridSplitter's
             // automatic direction resizes columns. LS therefore trades width between the left

@@ -27,9 +27,6 @@ using System.Security.Principal;
 using System.Globalization;
 using System.Xaml.Permissions;
 
-using PathMaster.Updating;
-using PathMaster.Log;
-using PathMaster.Communication;
 
 namespace PathMaster
 {
@@ -57,6 +54,54 @@ namespace PathMaster
         //  7/1/2016
         public partial struct Point6
         {
+            public double X, Y, Z, A, B, C;
+
+            public Point6() : this(0.0) { }
+
+            public Point6(double v) : this(v, v, v, v, v, v) { }
+
+            public Point6(double x, double y, double z, double a, double b, double c)
+            {
+                X = x; Y = y; Z = z;
+                A = a; B = b; C = c;
+            }
+
+            public Point6(Point6F source) : this(source.X, source.Y, source.Z, source.A, source.B, source.C) { }
+
+            /// <summary>
+            /// Narrowed to float, e.g. for the planner and the controller.
+            /// </summary>
+            public readonly Point6F ToFloat => new(this);
+
+            public readonly double GetElm(int index) => this[index];
+
+            public void SetVal(double val, int index) => this[index] = val;
+
+            /// <summary>
+            /// Component-wise product, as Point6F's.
+            /// </summary>
+            public static Point6 operator *(Point6 c1, Point6 c2) => new(c1.X * c2.X, c1.Y * c2.Y, c1.Z * c2.Z, c1.A * c2.A, c1.B * c2.B, c1.C * c2.C);
+            public static Point6 operator /(Point6 c1, double d) => new(c1.X / d, c1.Y / d, c1.Z / d, c1.A / d, c1.B / d, c1.C / d);
+
+            /// <summary>
+            /// Reads the layout ToString writes: six invariant-culture numbers split on spaces and
+            /// semicolons. Any other count of numbers, or a number that does not parse, throws.
+            /// </summary>
+            public static Point6 Parse(string s)
+            {
+                string[] split = s.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                if (split.Length != 6)
+                {
+                    throw new FormatException($"Six values expected in `{s}`");
+                }
+                Point6 p = new();
+                for (int i = 0; i < 6; i++)
+                {
+                    p[i] = double.Parse(split[i], NumberStyles.Float, CultureInfo.InvariantCulture);
+                }
+                return p;
+            }
+
             public void SetZero()
             {
                 X = Y = Z = A = B = C = 0;

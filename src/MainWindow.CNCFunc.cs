@@ -604,6 +604,97 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// A straight move ends at the line's coordinates in the work offset of each axis. Lines
+    /// without axis words still pass their service entries on to the controller.
+    /// </summary>
+    private static void Calc_G00_G01(MachineState ms, bool for_controller)
+    {
+        Point6F point = ms.offset + ms.new_coord;
+        if (for_controller)
+            AddPointForController(point, ms);
+        else
+            AddPointFor3DVis(point, ms);
+    }
+
+    /// <summary>
+    /// Cuts a G2 (clockwise) or G3 arc into straight segments no more than ARC_TOLERANCE off the
+    /// arc, in the plane of G17 (XY), G18 (ZX) or G19 (YZ); the third axis and A, B, C move
+    /// linearly along it (helix). The centre comes from I/J/K (already absolute here) or, when an
+    /// R word is active, from the radius: a positive R takes the shorter arc, a negative one the
+    /// longer. An arc that ends where it starts is a full circle. The radius runs linearly from
+    /// the start radius to the end radius.
+    /// </summary>
+    private static void Calc_G02_G03(MachineState ms, bool for_controller)
+    {
+        if (!ms.has_motion_commands)
+        {
+            Calc_G00_G01(ms, for_controller);
+            return;
+        }
+
+        // a and b span the plane, c is its normal axis.
+        (int a, int b, int c, float ca, float cb) = ms.plane switch
+        {
+            18 => (2, 0, 1, ms.arc_center_k, ms.arc_center_i),
+            19 => (1, 2, 0, ms.arc_center_j, ms.arc_center_k),
+            _ => (0, 1, 2, ms.arc_center_i, ms.arc_center_j),
+        };
+        Point6F start = ms.prev_coord;
+        Point6F end = ms.new_coord;
+        bool clockwise = ms.motion_mode == 2;
+
+        if (!float.IsNaN(ms.arc_r_val))
+        {
+            float da = end[a] - start[a], db = end[b] - start[b];
+            float chord = MathF.Sqrt(da * da + db * db);
+            if (chord < 1e-6f)
+            {
+                Calc_G00_G01(ms, for_controller);
+                return;
+            }
+            float h = MathF.Sqrt(MathF.Max(0, ms.arc_r_val * ms.arc_r_val - chord * chord / 4));
+            float side = (clockwise ? -1 : 1) * MathF.Sign(ms.arc_r_val);
+            ca = (start[a] + end[a]) / 2 - side * h * db / chord;
+            cb = (start[b] + end[b]) / 2 + side * h * da / chord;
+        }
+
+        float r0 = MathF.Sqrt((start[a] - ca) * (start[a] - ca) + (start[b] - cb) * (start[b] - cb));
+        float r1 = MathF.Sqrt((end[a] - ca) * (end[a] - ca) + (end[b] - cb) * (end[b] - cb));
+        float a0 = MathF.Atan2(start[b] - cb, start[a] - ca);
+        float a1 = MathF.Atan2(end[b] - cb, end[a] - ca);
+        float sweep = clockwise ? a0 - a1 : a1 - a0;
+        while (sweep <= 1e-6f)
+            sweep += 2 * MathF.PI;
+
+        float r_max = MathF.Max(r0, r1);
+        float step = r_max > ARC_TOLERANCE ? 2 * MathF.Acos(1 - ARC_TOLERANCE / r_max) : sweep;
+        int segments = Math.Clamp((int)MathF.Ceiling(sweep / step), 1, 3600);
+
+        for (int i = 1; i <= segments; i++)
+        {
+            Point6F point = end;
+            if (i < segments)
+            {
+                float t = (float)i / segments;
+                float angle = a0 + (clockwise ? -t : t) * sweep;
+                float r = r0 + (r1 - r0) * t;
+                point = start + (end - start) * t;
+                point[a] = ca + r * MathF.Cos(angle);
+                point[b] = cb + r * MathF.Sin(angle);
+            }
+            if (for_controller)
+                AddPointForController(ms.offset + point, ms);
+            else
+                AddPointFor3DVis(ms.offset + point, ms, segments);
+        }
+    }
+
+    /// <summary>
+    /// Largest distance, in machine units, between an arc and the segments that stand for it.
+    /// </summary>
+    private const float ARC_TOLERANCE = 0.005f;
+
+    /// <summary>
     /// Appends one preview vertex with a colour chosen by motion mode, plus its 1-based source line
     /// in line_indexes. Lines without axis words add nothing. When the offset or axis mask has
     /// changed since the last record, an OffsetChange is tied to this vertex's index and the flags

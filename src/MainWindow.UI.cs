@@ -196,6 +196,25 @@ namespace PathMaster
         }
 
         /// <summary>
+        /// Writes one axis row: machine position, distance to go, the shown coordinate (left alone
+        /// while it is being typed) and the name of the coordinate system.
+        /// </summary>
+        private void UpdateCoord(TextBlock abs_tb, TextBlock dtg_tb, TextBox coord_tb, TextBlock offs_tb, float abs_val, float dtg_val, float coord_val, string os_text)
+        {
+            abs_tb.Text = abs_val.ToString("0.000", ic);
+            dtg_tb.Text = dtg_val.ToString("0.000", ic);
+            if (!coord_tb.IsFocused)
+                coord_tb.Text = coord_val.ToString("0.000", ic);
+            offs_tb.Text = os_text;
+        }
+
+        private static void UpdateOpacity(double opacity, Border[] borders)
+        {
+            foreach (Border border in borders)
+                border.Opacity = opacity;
+        }
+
+        /// <summary>
         /// HomeAll gets a white border during sensor search. Before homing it gets a highlight
         /// border when homing after power on is required and a silver one when not, and none once
         /// homing has completed.

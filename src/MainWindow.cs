@@ -244,7 +244,7 @@ namespace PathMaster
         /// keeps consistent while other threads enqueue. It treats the last entry as the current
         /// point.
         /// </summary>
-        static readonly ConcurrentQueue<Point6F> cq = [];
+        internal static readonly ConcurrentQueue<Point6F> cq = [];
 
         /// <summary>
         /// -1 means no selection, which makes DrawSelected draw the plain colours.
@@ -284,7 +284,7 @@ namespace PathMaster
         /// <summary>
         /// Its Size and Middle set the starting distance and target of the 3D fit.
         /// </summary>
-        static Borders6f bounding_box = new(true);
+        static Borders6f bounding_box = new();
 
         /// <summary>
         /// UnProject reads these arrays as they stand, so they must hold the current matrices and
@@ -326,7 +326,148 @@ namespace PathMaster
 
         static readonly List<uint> selected_colors = [];
 
-        public static MachineState machine = new();
+        public static MachineState machine = new() { real_machine = true };
+
+        /// <summary>
+        /// The window, set first thing in the constructor; static code reaches the UI through it.
+        /// </summary>
+        public static MainWindow mw_singleton;
+        /// <summary>
+        /// Exists from the start, so the constructor can hand it to the firmware manager before any
+        /// controller is found.
+        /// </summary>
+        public static RemoteController active_controller = new();
+        public static List<RemoteDevice> controllers_list = [];
+        public static CS conn_status = CS.NotConnected;
+        /// <summary>
+        /// Calls ConnectTimerTick every 200 ms from the window's start until it closes.
+        /// </summary>
+        static System.Threading.Timer? connect_timer;
+        static readonly object connect_lock = new();
+        private FirmwareManager firmware_manager;
+        /// <summary>
+        /// Set by every settings page; the connect tick sends the settings and clears it.
+        /// </summary>
+        public static bool need_to_send_settings = true;
+
+        /// <summary>
+        /// Machine state as the controller reports it. The machine is taken as powered off and at
+        /// rest until the controller says otherwise.
+        /// </summary>
+        public static Point6F abs;
+        public static float actual_speed;
+        public static bool st_power_off = true;
+        public static bool st_zero_speed = true;
+        public static bool st_command_complete = true;
+        public static bool st_running;
+        public static bool st_paused;
+        public static bool st_pause_requested;
+        public static bool st_waiting_data;
+        public static bool st_estop;
+        public static bool st_move_to_point;
+        public static bool st_sensors_search;
+        public static bool st_probe_search;
+        public static bool st_home_search_completed;
+        public static bool st_spindle_ok;
+        /// <summary>
+        /// Where a pause stopped the program, in work coordinates, and the segment to resume from;
+        /// -1 when nothing is paused.
+        /// </summary>
+        public static Point6F pause_point;
+        public static int pause_segment_num = -1;
+        public static SpindleMode pause_spindle_mode = SpindleMode.Stopped;
+        public static CoolantMode pause_coolant_mode = CoolantMode.Off;
+        /// <summary>
+        /// Machine position of the last probe hit; NaN until one is reported.
+        /// </summary>
+        public static Point6F probe_pos = new(float.NaN);
+        static bool sensors_search_breake;
+        static Axis_Control axis_control = new();
+
+        /// <summary>
+        /// Planned segments sent to the controller; the controller reports the index it runs.
+        /// </summary>
+        public static List<Motion> motion_data = [];
+        static MachineState? start_state;
+        internal static readonly System.Diagnostics.Stopwatch run_time = new();
+        TimeSpan prev_run_time;
+        /// <summary>
+        /// Corners sharper than this angle (radians) stop the motion.
+        /// </summary>
+        static readonly float stop_angle = MathF.PI / 4;
+        static int reqested_tool = -1;
+        static bool disable_start_btn;
+
+        /// <summary>
+        /// The open file, its line count and the byte position of every BLOCK_SIZE-th line, read
+        /// through two sliding buffers of lines: one for the controller pass, one for the view.
+        /// </summary>
+        public static string file_name = string.Empty;
+        public static int file_lines_count;
+        const int BLOCK_SIZE = 1000;
+        static readonly List<long> lines_pos_list = [0];
+        static readonly List<string> controller_buffer = [];
+        static int controller_buffer_first_line;
+        static readonly List<string> display_buffer = [];
+        static int display_buffer_first_line;
+        static double scan_percent;
+        /// <summary>
+        /// Asks a running ParseFile to stop before its next line.
+        /// </summary>
+        static volatile bool need_stop_loading_3d;
+        string start_string = string.Empty;
+
+        /// <summary>
+        /// G-code view: the program line highlighted as current, the first line rendered, and the
+        /// visible line count and height.
+        /// </summary>
+        static int current_line;
+        static int gcode_first_line;
+        static double lines_of_text = 1;
+        static double text_line_height = 1;
+        static int prev_segm_num = -1;
+        static Point6F to_go_point;
+        bool updating_at_run;
+        bool updating_coords;
+        float prev_actual_speed;
+        float prev_feedrate_val;
+        float displayed_feedrate = float.NaN;
+        bool is_scrolling;
+        Point? _touch_start_position;
+        static bool abs_coords;
+        /// <summary>
+        /// Window scale against a 1920×1040 layout, shared with the child windows.
+        /// </summary>
+        public static double scale = 1;
+        public static readonly IFormatProvider ic = System.Globalization.CultureInfo.InvariantCulture;
+
+        System.IO.FileSystemWatcher? _watcher;
+        System.Timers.Timer? _reload_timer;
+        bool _is_reloading;
+
+        AboutWindow? about_window;
+        internal SettingsWindow? settings_window;
+        public static UpdateWindow? update_window;
+        public static OffsetsPage? offsets_page;
+        public static ToolsPage? tools_page;
+
+        /// <summary>
+        /// 3D view: redraw and view requests served by GLW_Render, pointer state and the camera
+        /// coefficients derived from it.
+        /// </summary>
+        static bool need_redraw = true;
+        static bool need_select;
+        static bool need_sfv;
+        static bool need_spv;
+        static bool need_stv = true;
+        static long last_render_time;
+        static float aspect = 1;
+        static float movement_coef;
+        static float rotation_coef;
+        static float zoom_factor;
+        static Vector3 cursor_position_3d;
+        static Vector3 scene_center_3d;
+        static readonly MouseState mouse = new();
 
         #endregion Variables
 
@@ -1000,6 +1141,129 @@ namespace PathMaster
 
             // Marks the fit done so it is not repeated until something sets the flag again.
             need_fts = false;
+        }
+
+        /// <summary>
+        /// Asks for the 3D view to be drawn again; HandleRendering does it on the next frame.
+        /// </summary>
+        public static void Update3D()
+        {
+            need_redraw = true;
+        }
+
+        /// <summary>
+        /// Runs on every WPF frame and redraws the GL control when a redraw was asked for, at most
+        /// about once per frame of the monitor.
+        /// </summary>
+        private void HandleRendering(object? sender, EventArgs e)
+        {
+            if (frame_ms == 0)
+                frame_ms = 1000.0 / GetMonitorFreq();
+            if (!need_redraw || frame_sw.Elapsed.TotalMilliseconds < frame_ms / 2)
+                return;
+            frame_sw.Restart();
+            need_redraw = false;
+            GLW.InvalidateVisual();
+        }
+
+        private readonly System.Diagnostics.Stopwatch frame_sw = System.Diagnostics.Stopwatch.StartNew();
+        private double frame_ms;
+
+        /// <summary>
+        /// Draws one frame. The requested view, fit and selection come first, since the selection
+        /// pass draws into the same buffer that the frame then covers.
+        /// </summary>
+        private void GLW_Render(TimeSpan delta)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            UpdateMatrices();
+
+            if (need_sfv)
+                SetFrontView();
+            if (need_spv)
+                SetPerspectiveView();
+            if (need_stv)
+                SetTopView();
+            if (red_points.Count == 0)
+                SetRedPointsFromPath();
+            if (need_fts)
+                FitToScreen();
+            if (need_select)
+                SelectSegment();
+
+            ClearBackground();
+            DrawSelected();
+            DrawOffsets();
+            DrawRGBArrows();
+            DrawBox();
+            DrawZ0Rect();
+            DrawToolSensor();
+            DrawMillPoint();
+
+            last_render_time = sw.ElapsedMilliseconds;
+        }
+
+        /// <summary>
+        /// Takes the fit points from the path: up to about 2000 vertices spread along it, with the
+        /// bounding box around every vertex. Without a path the 25 mm reference points stand in.
+        /// </summary>
+        static void SetRedPointsFromPath()
+        {
+            Span<float> path = GetPath3DSpan();
+            int count = path.Length / 3;
+            if (count == 0)
+            {
+                Set25mmRedPoints();
+                return;
+            }
+            bounding_box = new Borders6f();
+            int step = Math.Max(1, count / 2000);
+            for (int i = 0; i < count; i++)
+            {
+                Point6F p = new(path[i * 3], path[i * 3 + 1], path[i * 3 + 2], 0, 0, 0);
+                bounding_box.AddRedPoint(p);
+                if (i % step == 0 || i == count - 1)
+                    red_points.Add(p);
+            }
+        }
+
+        /// <summary>
+        /// Draws the path as one line strip, each segment in the colour of the vertex it ends at:
+        /// path3d_colors, or selected_colors for the selection highlight. For the selection pass
+        /// each vertex gets its line_indexes value as its RGB colour, so PixelsUnderCursor reads the
+        /// line back. Packed colours hold red in the low byte and alpha in the high one.
+        /// </summary>
+        static void DrawArrays(bool select_pass, bool use_selected_colors = false)
+        {
+            Span<float> path = GetPath3DSpan();
+            Span<uint> colors = select_pass ? CollectionsMarshal.AsSpan(line_indexes)
+                : GetColorSpan(use_selected_colors ? selected_colors : path3d_colors);
+            int count = Math.Min(path.Length / 3, colors.Length);
+
+            GL.Begin(PrimitiveType.LineStrip);
+            for (int i = 0; i < count; i++)
+            {
+                uint c = colors[i];
+                float alpha = select_pass ? 1f : (c >> 24) / 255f;
+                GL.Color4((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, alpha);
+                GL.Vertex3(path[i * 3], path[i * 3 + 1], path[i * 3 + 2]);
+            }
+            GL.End();
+        }
+
+        /// <summary>
+        /// The soft-limit box as DrawBox draws it: the bottom and top rectangles as one closed strip
+        /// of ten points, then the three vertical edges the strip misses as point pairs.
+        /// </summary>
+        static (float, float, float)[] cl(Point6F min, Point6F max)
+        {
+            return [
+                (min.X, min.Y, min.Z), (max.X, min.Y, min.Z), (max.X, max.Y, min.Z), (min.X, max.Y, min.Z), (min.X, min.Y, min.Z),
+                (min.X, min.Y, max.Z), (max.X, min.Y, max.Z), (max.X, max.Y, max.Z), (min.X, max.Y, max.Z), (min.X, min.Y, max.Z),
+                (max.X, min.Y, min.Z), (max.X, min.Y, max.Z),
+                (max.X, max.Y, min.Z), (max.X, max.Y, max.Z),
+                (min.X, max.Y, min.Z), (min.X, max.Y, max.Z),
+            ];
         }
         #endregion Draw stuff
     }

@@ -21,15 +21,13 @@ using OpenTK.Graphics.OpenGL;
 using OpenTK.Mathematics;
 
 using System.Runtime.InteropServices;
-using PathMaster.Properties;
 using static PathMaster.UI;
-using static PathMaster.Colors;
-using static PathMaster.Settings;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Windows.Media.Animation;
 using System.Web;
 using System.Windows.Input.Manipulations;
+using ScreenOrientation = System.Windows.Forms.ScreenOrientation;
 
 namespace PathMaster
 {
@@ -197,6 +195,12 @@ namespace PathMaster
         }
 
         /// <summary>
+        /// EnumDisplaySettings: with mode -1 it fills dm with the display's current settings.
+        /// </summary>
+        [DllImport("user32.dll", EntryPoint = "EnumDisplaySettingsA")]
+        private static extern bool cn(string? device_name, int mode_num, ref DEVMODE dm);
+
+        /// <summary>
         /// GLU helpers bound from Glu32.dll; they work on the caller's column-major double arrays
         /// and the viewport as {x, y, width, height}.
         /// </summary>
@@ -208,7 +212,7 @@ namespace PathMaster
         private static partial void gluProject(double objx, double objy, double objz, double[] modelMatrix, double[] projMatrix, int[] viewport, double[] winx, double[] winy, double[] winz);
 
         [LibraryImport("Glu32.dll", SetLastError = true)]
-        private static partial void gluUnProject(double winx, double winy, double winz, double[] modelMatrix, double[] projMatrix, int[] viewport,
+        private static partial int gluUnProject(double winx, double winy, double winz, double[] modelMatrix, double[] projMatrix, int[] viewport,
             ref double objx, ref double objy, ref double objz);
 
         /// <summary>
@@ -692,7 +696,7 @@ namespace PathMaster
             FindSelectedLineInArr(selected_line);
             need_select = false;
 
-            UpdateGCodeTB();
+            UI.UpdateGCodeTB();
         }
 
 

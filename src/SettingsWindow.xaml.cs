@@ -77,9 +77,9 @@ namespace PathMaster
             // window; on the first opening it is 0.
             LoadPage(page_to_load);
         }
-        private const int DWMWA_CAPTION_COLOR = 35;
+        internal const int DWMWA_CAPTION_COLOR = 35;
         [DllImport("dwmapi.dll")]
-        private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
+        internal static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
 
         private void Settings_Window_Preview_Key_Down(object sender, KeyEventArgs e)
         {
