@@ -346,9 +346,10 @@ namespace PathMaster
         static readonly object connect_lock = new();
         private FirmwareManager firmware_manager;
         /// <summary>
-        /// Set by every settings page; the connect tick sends the settings and clears it.
+        /// Set by every settings page and by a new connection; the connect tick sends the settings
+        /// and clears it.
         /// </summary>
-        public static bool need_to_send_settings = true;
+        public static bool need_to_send_settings;
 
         /// <summary>
         /// Machine state as the controller reports it. The machine is taken as powered off and at

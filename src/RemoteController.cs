@@ -39,7 +39,9 @@
  *      search, 10 homed, 11 spindle up to speed, 12 command complete), point machine position,
  *      float speed, int32 running segment
  *   85 program state: byte SpindleMode, float speed, byte coolant bits, float tool length
- *   86 tool change: int32 tool        87 probe hit: point machine position
+ *   86 tool change: int32 tool; the run pauses at a tool change (service 1006) to a tool other
+ *      than the one last set by 15, and resumes from that entry once the tool is set
+ *   87 probe hit: point machine position
  *   88 IO states: uint16 input bits (see input_states), uint16 output bits (see output_states)
  *   89 firmware name: ASCII           8A update answer: int32 next offset wanted
  *   8B update result: byte ok, ASCII name of the firmware now running
@@ -286,7 +288,7 @@ namespace PathMaster
         private bool Send(Cmd cmd, Action<BinaryWriter>? write = null)
         {
             RemoteDevice? device = _device;
-            if (device == null || (!_connected && cmd != Cmd.Connect))
+            if (device == null || !_connected)
                 return false;
 
             using MemoryStream ms = new();
@@ -621,9 +623,10 @@ namespace PathMaster
                         break;
                 }
             }
-            catch (EndOfStreamException)
+            catch (Exception ex) when (ex is EndOfStreamException or ArgumentOutOfRangeException)
             {
-                // A frame shorter than its command needs is dropped.
+                // A frame shorter than its command needs is dropped, as is a request for segments
+                // of a motion list that was replaced meanwhile.
             }
         }
 
