@@ -175,6 +175,9 @@ namespace PathMaster
                 catch (Exception)
                 {
                     nif.OnPacketArrival -= on_answer;
+                    if (nif.Started)
+                        nif.StopCapture();
+                    nif.Close();
                     continue;
                 }
 
