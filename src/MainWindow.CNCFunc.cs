@@ -632,12 +632,12 @@ public partial class MainWindow
             return;
         }
 
-        // a and b span the plane, c is its normal axis.
-        (int a, int b, int c, float ca, float cb) = ms.plane switch
+        // a and b span the plane; (ca, cb) is the centre in it.
+        (int a, int b, float ca, float cb) = ms.plane switch
         {
-            18 => (2, 0, 1, ms.arc_center_k, ms.arc_center_i),
-            19 => (1, 2, 0, ms.arc_center_j, ms.arc_center_k),
-            _ => (0, 1, 2, ms.arc_center_i, ms.arc_center_j),
+            18 => (2, 0, ms.arc_center_k, ms.arc_center_i),
+            19 => (1, 2, ms.arc_center_j, ms.arc_center_k),
+            _ => (0, 1, ms.arc_center_i, ms.arc_center_j),
         };
         Point6F start = ms.prev_coord;
         Point6F end = ms.new_coord;

@@ -290,19 +290,28 @@ namespace PathMaster
         /// </summary>
         private bool Send(Cmd cmd, Action<BinaryWriter>? write = null)
         {
-            RemoteDevice? device = _device;
-            if (device == null || !_connected)
-                return false;
+            return _connected && SendPayload(Payload(cmd, write));
+        }
 
+        private static byte[] Payload(Cmd cmd, Action<BinaryWriter>? write)
+        {
             using MemoryStream ms = new();
             using (BinaryWriter w = new(ms))
             {
                 w.Write((byte)cmd);
                 write?.Invoke(w);
             }
+            return ms.ToArray();
+        }
+
+        private bool SendPayload(byte[] payload)
+        {
+            RemoteDevice? device = _device;
+            if (device == null)
+                return false;
             try
             {
-                SendFrame(device.network_interface, device.mac_address_bytes, ms.ToArray());
+                SendFrame(device.network_interface, device.mac_address_bytes, payload);
             }
             catch (Exception)
             {
@@ -502,32 +511,13 @@ namespace PathMaster
                 EndUpdate(false);
                 return;
             }
-            SendUpdateCmd(_update_pending);
+            SendPayload(_update_pending);
         }
 
-        private void SendUpdateCmd(Cmd cmd, Action<BinaryWriter> write)
+        private void SendUpdateCmd(Cmd cmd, Action<BinaryWriter>? write)
         {
-            using MemoryStream ms = new();
-            using (BinaryWriter w = new(ms))
-            {
-                w.Write((byte)cmd);
-                write(w);
-            }
-            SendUpdateCmd(ms.ToArray());
-        }
-
-        private void SendUpdateCmd(byte[] payload)
-        {
-            _update_pending = payload;
-            RemoteDevice? device = _device;
-            try
-            {
-                if (device != null)
-                    SendFrame(device.network_interface, device.mac_address_bytes, payload);
-            }
-            catch (Exception)
-            {
-            }
+            _update_pending = Payload(cmd, write);
+            SendPayload(_update_pending);
         }
 
         private void OnUpdateAnswer(int next_offset)
@@ -536,7 +526,7 @@ namespace PathMaster
             update_progress = _update_image.Length == 0 ? 1 : Math.Min(1f, (float)next_offset / _update_image.Length);
             if (next_offset >= _update_image.Length)
             {
-                SendUpdateCmd(Cmd.UpdateEnd, w => { });
+                SendUpdateCmd(Cmd.UpdateEnd, null);
                 return;
             }
             int n = Math.Min(UPDATE_BLOCK, _update_image.Length - next_offset);
