@@ -247,7 +247,7 @@ namespace PathMaster
             }
             if (active_controller.last_receive_sw.ElapsedMilliseconds > 600 && conn_status == CS.Connected)
                 conn_status = CS.LossOfConnection;
-            if (conn_status is CS.NotConnected or CS.LossOfConnection)
+            if (conn_status is CS.NotConnected or CS.LossOfConnection or CS.IsBusy)
             {
                 if (NpcapInstalled())
                 {
@@ -764,6 +764,7 @@ namespace PathMaster
             ms._previous_sign = new();
             ms.axis_changes = 0;
             ms.new_coord = new Point6F();
+            ms.prev_coord = ms.new_coord;
             ms.offset_changed = false;
             ms.use_act_offs = true;                 // Для команд G0 с работающим компенсатором
             motion_data.Clear();
@@ -843,12 +844,13 @@ namespace PathMaster
         /// <summary>
         /// Fills the controller or display buffer with count blocks of BLOCK_SIZE lines, starting
         /// at the block that holds line, read from the byte position ParseFile recorded for that
-        /// block. A line outside the indexed part of the file leaves the buffers as they are.
+        /// block. A line outside the indexed part of the file, or past its end once a finished load
+        /// has counted the lines, leaves the buffers as they are.
         /// </summary>
         private static void LoadLinesToBuffer(int line, bool for_controller, int count)
         {
             int block = line / BLOCK_SIZE;
-            if (line < 0 || line >= file_lines_count || block >= lines_pos_list.Count)
+            if (line < 0 || (file_lines_count > 0 && line >= file_lines_count) || block >= lines_pos_list.Count)
                 return;
 
             List<string> lines = new(count * BLOCK_SIZE);

@@ -933,9 +933,9 @@ namespace PathMaster
             MachineSettings.window_top = r.Top;
             MachineSettings.window_width = r.Width;
             MachineSettings.window_height = r.Height;
-            MachineSettings.panel_left_width = TopGrid.ColumnDefinitions[0].ActualWidth;
-            MachineSettings.panel_center_width = TopGrid.ColumnDefinitions[1].ActualWidth;
-            MachineSettings.panel_right_width = TopGrid.ColumnDefinitions[2].ActualWidth;
+            MachineSettings.panel_left_width = MainGrid.ColumnDefinitions[0].ActualWidth;
+            MachineSettings.panel_center_width = MainGrid.ColumnDefinitions[2].ActualWidth;
+            MachineSettings.panel_right_width = MainGrid.ColumnDefinitions[4].ActualWidth;
             MachineSettings.panel_top_height = MainGrid.RowDefinitions[0].ActualHeight;
             MachineSettings.panel_main_height = MainGrid.RowDefinitions[1].ActualHeight;
             MachineSettings.panel_buttons_height = MainGrid.RowDefinitions[2].ActualHeight;
@@ -1027,9 +1027,9 @@ namespace PathMaster
 
             // Saved pixel sizes are used as star weights, so the columns and rows keep their saved
             // proportions at any window size.
-            if (MachineSettings.panel_left_width >= 0.0) { TopGrid.ColumnDefinitions[0].Width = new GridLength(MachineSettings.panel_left_width, GridUnitType.Star); }
-            if (MachineSettings.panel_center_width >= 0.0) { TopGrid.ColumnDefinitions[1].Width = new GridLength(MachineSettings.panel_center_width, GridUnitType.Star); }
-            if (MachineSettings.panel_right_width >= 0.0) { TopGrid.ColumnDefinitions[2].Width = new GridLength(MachineSettings.panel_right_width, GridUnitType.Star); }
+            if (MachineSettings.panel_left_width >= 0.0) { MainGrid.ColumnDefinitions[0].Width = new GridLength(MachineSettings.panel_left_width, GridUnitType.Star); }
+            if (MachineSettings.panel_center_width >= 0.0) { MainGrid.ColumnDefinitions[2].Width = new GridLength(MachineSettings.panel_center_width, GridUnitType.Star); }
+            if (MachineSettings.panel_right_width >= 0.0) { MainGrid.ColumnDefinitions[4].Width = new GridLength(MachineSettings.panel_right_width, GridUnitType.Star); }
             if (MachineSettings.panel_top_height >= 0.0) { MainGrid.RowDefinitions[0].Height = new GridLength(MachineSettings.panel_top_height, GridUnitType.Star); }
             if (MachineSettings.panel_main_height >= 0.0) { MainGrid.RowDefinitions[1].Height = new GridLength(MachineSettings.panel_main_height, GridUnitType.Star); }
             if (MachineSettings.panel_buttons_height >= 0.0) { MainGrid.RowDefinitions[2].Height = new GridLength(MachineSettings.panel_buttons_height, GridUnitType.Star); }

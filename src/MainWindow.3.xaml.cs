@@ -313,8 +313,10 @@ namespace PathMaster
                 }
             }
 
-            // These keys are handled regardless of focus. They are reached only when neither
-            // earlier pass returned.
+            // These keys are handled regardless of focus, except O, T and the tilde, which type
+            // their character while a TextBox has the keyboard focus. They are reached only when
+            // neither earlier pass returned.
+            bool text_box_focused = Keyboard.FocusedElement is TextBox;
             switch (e.Key)
             {
                 case Key.Enter:
@@ -333,17 +335,17 @@ namespace PathMaster
                     break;
                 // With only Ctrl held, O has already returned above as Open. Without modifiers, O
                 // goes to the offsets view and T to the tools view.
-                case Key.O:
+                case Key.O when !text_box_focused:
                     Btn_Offsets_Click(sender, e);
                     e.Handled = true;
                     break;
-                case Key.T:
+                case Key.T when !text_box_focused:
                     Btn_Tools_Click(sender, e);
                     e.Handled = true;
                     break;
                 // The tilde key toggles machine power through the same handler as the power
                 // button.
-                case Key.OemTilde:
+                case Key.OemTilde when !text_box_focused:
                     PC_Power_BtnClick(sender, e);
                     e.Handled = true;
                     break;
@@ -712,18 +714,19 @@ namespace PathMaster
 
         /// <summary>
         /// Restores the default panel proportions. The star values share space by ratio: the middle
-        /// column gets 1080 of 1460+... no, 1080 of 1885 units of width, and the top row gets 620
-        /// of 1020 units of height. The timer is started just as after a resize.
+        /// column gets 1080 of 1885 units of width. The menu row sizes to its content, and of the
+        /// height below it the panel row gets 620 of 1020 units and the bottom area, control blocks
+        /// and F keys, 340 + 60. The timer is started just as after a resize.
         /// </summary>
         private void MenuItem_Click_13(object sender, RoutedEventArgs e)
         {
-            TopGrid.ColumnDefinitions[0].Width = new GridLength(460, GridUnitType.Star);
-            TopGrid.ColumnDefinitions[1].Width = new GridLength(1080, GridUnitType.Star);
-            TopGrid.ColumnDefinitions[2].Width = new GridLength(345, GridUnitType.Star);
+            MainGrid.ColumnDefinitions[0].Width = new GridLength(460, GridUnitType.Star);
+            MainGrid.ColumnDefinitions[2].Width = new GridLength(1080, GridUnitType.Star);
+            MainGrid.ColumnDefinitions[4].Width = new GridLength(345, GridUnitType.Star);
 
-            MainGrid.RowDefinitions[0].Height = new GridLength(620, GridUnitType.Star);
-            MainGrid.RowDefinitions[1].Height = new GridLength(340, GridUnitType.Star);
-            MainGrid.RowDefinitions[2].Height = new GridLength(60, GridUnitType.Star);
+            MainGrid.RowDefinitions[0].Height = GridLength.Auto;
+            MainGrid.RowDefinitions[1].Height = new GridLength(620, GridUnitType.Star);
+            MainGrid.RowDefinitions[2].Height = new GridLength(340 + 60, GridUnitType.Star);
 
             drag_compl_timer.Start();
         }

@@ -1,7 +1,7 @@
 /*
  * Handles the main window's input events and pushes the results into the machine state, the
  * controller and the screen. Splitter drags only start drag_compl_timer, while
- * Splitters_Refinement snaps TopGrid's star columns so a splitter edge lands on a nearby header or
+ * Splitters_Refinement snaps MainGrid's panel columns so a splitter edge lands on a header or
  * button. Numeric text boxes are cleaned on every keystroke and committed to the machine on focus
  * loss. Reset and halve buttons either send absolute coordinates to active_controller or rewrite
  * the active work offset. Spindle override changes are clamped to 0–2 and passed to
@@ -44,7 +44,7 @@ namespace PathMaster
 			drag_compl_timer.Start();
 		}
 
-		//function that snaps the regions in the top grid together when splitter gets close to them
+		//function that snaps the panels of the main grid together when splitter gets close to them
 		//allows to optimize window structure specific for each user
 		private void Splitters_Refinement()
 		{
@@ -80,15 +80,15 @@ namespace PathMaster
 				// says which way the splitter moves.
 				if (Math.Abs(shift) < 15)
 				{
-					// Width moves from column 0 to column 1 and is clamped at zero; with actual
+					// Width moves from column 0 to column 2 and is clamped at zero; with actual
 					// widths 300 and 500 and a shift of 8 they become 292 and 508 stars.
 					// ActualWidth does not change until the next layout pass, so with several
 					// matches each one is computed from the same base and the last one wins.
-					TopGrid.ColumnDefinitions[0].Width = new GridLength(Math.Max(0, TopGrid.ColumnDefinitions[0].ActualWidth - shift), GridUnitType.Star);
-					TopGrid.ColumnDefinitions[1].Width = new GridLength(Math.Max(0, TopGrid.ColumnDefinitions[1].ActualWidth + shift), GridUnitType.Star);
-					// Column 2 is rewritten as a star equal to its pixel width so all three stars
+					MainGrid.ColumnDefinitions[0].Width = new GridLength(Math.Max(0, MainGrid.ColumnDefinitions[0].ActualWidth - shift), GridUnitType.Star);
+					MainGrid.ColumnDefinitions[2].Width = new GridLength(Math.Max(0, MainGrid.ColumnDefinitions[2].ActualWidth + shift), GridUnitType.Star);
+					// Column 4 is rewritten as a star equal to its pixel width so all three stars
 					// share one unit and keep their proportions.
-					TopGrid.ColumnDefinitions[2].Width = new GridLength(TopGrid.ColumnDefinitions[2].ActualWidth, GridUnitType.Star);
+					MainGrid.ColumnDefinitions[4].Width = new GridLength(MainGrid.ColumnDefinitions[4].ActualWidth, GridUnitType.Star);
 				}
 			}
 
@@ -98,8 +98,8 @@ namespace PathMaster
 				{
 					// Works on the stored star values rather than ActualWidth, so any adjustment
 					// made by the left loop is carried into the right one.
-					TopGrid.ColumnDefinitions[1].Width = new GridLength(Math.Max(0, TopGrid.ColumnDefinitions[1].Width.Value - shift), GridUnitType.Star);
-					TopGrid.ColumnDefinitions[2].Width = new GridLength(Math.Max(0, TopGrid.ColumnDefinitions[2].Width.Value + shift), GridUnitType.Star);
+					MainGrid.ColumnDefinitions[2].Width = new GridLength(Math.Max(0, MainGrid.ColumnDefinitions[2].Width.Value - shift), GridUnitType.Star);
+					MainGrid.ColumnDefinitions[4].Width = new GridLength(Math.Max(0, MainGrid.ColumnDefinitions[4].Width.Value + shift), GridUnitType.Star);
 				}
 			}
 		}

@@ -309,9 +309,9 @@ namespace PathMaster
         private void BuildTopGrid()
         {
             TopGrid = Place(MainGrid, Named(new Grid(), "TopGrid"), 0, 0, 5);
-            // One auto row and three equal star columns: the menu and Status_TB take the first two.
-            // The layout code sizes the three as the left, centre and right panel widths.
-            DefineGrid(TopGrid, 1, 3);
+            // One auto row and two equal star columns, so the menu and Status_TB each get half the
+            // bar's width.
+            DefineGrid(TopGrid, 1, 2);
 
             var menu = Place(TopGrid, new Menu(), 0, 0);
 
@@ -401,7 +401,7 @@ namespace PathMaster
             GLW.TouchMove += GLW_TouchMove;
             GLW.TouchEnter += GLW_TouchEnter;
 
-            MainFrame = Place(MainGrid, Named(new Frame(), "MainFrame"), 1, 2);
+            MainFrame = Place(MainGrid, Named(new Frame { Visibility = Visibility.Collapsed }, "MainFrame"), 1, 2);
 
             // Top-aligned horizontal strip of view buttons drawn over the 3D view in the center
             // cell.
@@ -431,7 +431,7 @@ namespace PathMaster
             // Added last to the center cell, so when it is visible it covers everything else
             // there. Its content is a named TextBlock, so its text is changed through
             // ToolChangeConf_TB rather than through Content.
-            ToolChangeConfirm_Btn = Place(MainGrid, Named(new Button(), "ToolChangeConfirm_Btn"), 1, 2);
+            ToolChangeConfirm_Btn = Place(MainGrid, Named(new Button { Visibility = Visibility.Collapsed }, "ToolChangeConfirm_Btn"), 1, 2);
             ToolChangeConfirm_Btn.Click += ConfirmToolChange_BtnClick;
             ToolChangeConf_TB = Named(new TextBlock(), "ToolChangeConf_TB");
             ToolChangeConfirm_Btn.Content = ToolChangeConf_TB;

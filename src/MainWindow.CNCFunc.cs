@@ -143,6 +143,10 @@ public partial class MainWindow
     {
         ms.offset = ms.saved_abs - ms.ActiveToolCompensation;
         ms.prev_offset = ms.offset;
+        // Axes that the file has not named yet stay at that position, whatever a typed command
+        // left in the state.
+        ms.new_coord = new Point6F();
+        ms.prev_coord = ms.new_coord;
 
         ms._previous_uncompensated_point = abs;
         ms._previous_sign = new Point6F();
@@ -639,9 +643,17 @@ public partial class MainWindow
             19 => (1, 2, ms.arc_center_j, ms.arc_center_k),
             _ => (0, 1, ms.arc_center_i, ms.arc_center_j),
         };
-        Point6F start = ms.prev_coord;
+        // The start point, and an incremental centre built from it, belong to the previous line's
+        // offset: both are moved into this line's offset.
+        Point6F shift = ms.prev_offset - ms.offset;
+        Point6F start = ms.prev_coord + shift;
         Point6F end = ms.new_coord;
         bool clockwise = ms.motion_mode == 2;
+        if (ms.ijk_incremental)
+        {
+            ca += shift[a];
+            cb += shift[b];
+        }
 
         if (!float.IsNaN(ms.arc_r_val))
         {

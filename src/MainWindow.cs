@@ -1179,14 +1179,15 @@ namespace PathMaster
             var sw = System.Diagnostics.Stopwatch.StartNew();
             UpdateMatrices();
 
+            // The fit points and bounding box are taken first: the views are set from them.
+            if (red_points.Count == 0)
+                SetRedPointsFromPath();
             if (need_sfv)
                 SetFrontView();
             if (need_spv)
                 SetPerspectiveView();
             if (need_stv)
                 SetTopView();
-            if (red_points.Count == 0)
-                SetRedPointsFromPath();
             if (need_fts)
                 FitToScreen();
             if (need_select)

@@ -395,7 +395,12 @@ namespace PathMaster
         public void SendSensorsSearch(Point6F speed)
         {
             if (Send(Cmd.SensorsSearch, w => Write(w, speed)))
+            {
+                // The flag is set here, so the status frame that starts the search changes
+                // nothing: Stop is enabled now.
                 st_sensors_search = true;
+                UI.UpdatePCBlock();
+            }
         }
 
         public void SendSensorsPos() => Send(Cmd.SensorsPos, w =>
@@ -407,7 +412,12 @@ namespace PathMaster
         public void SendProbeSearch(Point6F speed)
         {
             if (Send(Cmd.ProbeSearch, w => Write(w, speed)))
+            {
+                // The flag is set here, so the status frame that starts the search changes
+                // nothing: Stop is enabled now.
                 st_probe_search = true;
+                UI.UpdatePCBlock();
+            }
         }
 
         public void SendIOSettings() => Send(Cmd.IOSettings, w =>
@@ -641,7 +651,7 @@ namespace PathMaster
 
             bool was_paused = st_paused;
             bool Flag(int bit) => (flags & (1u << bit)) != 0;
-            bool[] old_flags = [st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_home_search_completed];
+            bool[] old_flags = [st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_probe_search, st_waiting_data, st_home_search_completed];
             st_power_off = Flag(0);
             st_zero_speed = Flag(1);
             st_running = Flag(2);
@@ -688,7 +698,7 @@ namespace PathMaster
             else
                 UI.UpdateActSpeed();
 
-            if (!old_flags.SequenceEqual([st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_home_search_completed]))
+            if (!old_flags.SequenceEqual([st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_probe_search, st_waiting_data, st_home_search_completed]))
             {
                 UI.UpdatePCBlock();
                 UI.UpdateStatusLine();
