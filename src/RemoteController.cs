@@ -413,8 +413,7 @@ namespace PathMaster
         {
             if (Send(Cmd.ProbeSearch, w => Write(w, speed)))
             {
-                // The flag is set here, so the status frame that starts the search changes
-                // nothing: Stop is enabled now.
+                // As in SendSensorsSearch.
                 st_probe_search = true;
                 UI.UpdatePCBlock();
             }
