@@ -1046,12 +1046,12 @@ namespace PathMaster
             // clears it on each return.
             disable_start_btn = true;
 
-            // motion_data is searched for line_num one below the value passed in, and the last
-            // matching entry is the resume point. If none matches, the method returns without
-            // moving.
+            // The resume point is the last entry of the nearest line above the value passed in that
+            // has one; the program-end entry (1030) appended after planning is skipped. If no line
+            // above has an entry, the method returns without moving.
             start_line_num -= 1;
 
-            int resume_motion_index = motion_data.FindLastIndex(x => x.line_num == start_line_num);
+            int resume_motion_index = motion_data.FindLastIndex(x => x.line_num <= start_line_num && x.service != 1030);
             if (resume_motion_index < 0)
             {
                 disable_start_btn = false;

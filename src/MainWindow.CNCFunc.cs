@@ -157,6 +157,7 @@ public partial class MainWindow
 
         if (for_controller)
         {
+            ms.has_motion_commands = true;
             AddPointForController(ms.offset, ms);
         }
 
