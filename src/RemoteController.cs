@@ -650,7 +650,9 @@ namespace PathMaster
 
             bool was_paused = st_paused;
             bool Flag(int bit) => (flags & (1u << bit)) != 0;
-            bool[] old_flags = [st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_probe_search, st_waiting_data, st_home_search_completed];
+            // The flags the panels show; the panels are refreshed when one of them changes.
+            bool[] Shown() => [st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_probe_search, st_waiting_data, st_home_search_completed];
+            bool[] old_flags = Shown();
             st_power_off = Flag(0);
             st_zero_speed = Flag(1);
             st_running = Flag(2);
@@ -697,7 +699,7 @@ namespace PathMaster
             else
                 UI.UpdateActSpeed();
 
-            if (!old_flags.SequenceEqual([st_power_off, st_running, st_paused, st_pause_requested, st_estop, st_sensors_search, st_probe_search, st_waiting_data, st_home_search_completed]))
+            if (!old_flags.SequenceEqual(Shown()))
             {
                 UI.UpdatePCBlock();
                 UI.UpdateStatusLine();
