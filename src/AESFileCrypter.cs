@@ -17,19 +17,21 @@ public class AESFileCrypter
     private string _error_text = "";
 
     /// <summary>
-    /// Only the first 32 key bytes and 16 IV bytes are copied; a shorter array is ignored and the
-    /// field keeps its initially allocated buffer.
+    /// Only the first 32 key bytes and 16 IV bytes are copied; a shorter array throws
+    /// ArgumentException, so nothing is encrypted under a key or IV the caller did not give.
     /// </summary>
     public AESFileCrypter(byte[] aes_key, byte[] aes_iv)
     {
-        if (aes_key.Length >= 32)
+        if (aes_key.Length < 32)
         {
-            _aes_key = aes_key[..32];
+            throw new ArgumentException("The key must hold 32 bytes", nameof(aes_key));
         }
-        if (aes_iv.Length >= 16)
+        if (aes_iv.Length < 16)
         {
-            _aes_iv = aes_iv[..16];
+            throw new ArgumentException("The IV must hold 16 bytes", nameof(aes_iv));
         }
+        _aes_key = aes_key[..32];
+        _aes_iv = aes_iv[..16];
     }
 
     public int Encrypt(string src_file_path, string dst_file_path)
@@ -114,16 +116,32 @@ public class AESFileCrypter
         }
 
         int b;
-        while((b = fi.ReadByte())!=-1)
+        try
         {
-            cs.WriteByte((byte)b);
-        }
-        // Writes the last padded block; this must happen before fo is closed or that block is
-        // lost.
-        cs.FlushFinalBlock();
+            while((b = fi.ReadByte())!=-1)
+            {
+                cs.WriteByte((byte)b);
+            }
+            // Writes the last padded block; this must happen before fo is closed or that block is
+            // lost.
+            cs.FlushFinalBlock();
 
-        fi.Close();
-        fo.Close();
+            fi.Close();
+            fo.Close();
+        }
+        catch
+        {
+            // A read or write error, e.g. a full disk, still closes both files.
+            fi.Close();
+            try { fo.Close(); } catch { }
+            _error_text = string.Format("Failed to encrypt `{0}` into `{1}`", src_file_path, dst_file_path);
+            return -1;
+        }
+        finally
+        {
+            encryptor.Dispose();
+            aes.Dispose();
+        }
 
         return 0;
     }

@@ -13,15 +13,16 @@ public class Crc32
     {
         for (uint i = 0; i < 256; i++)
         {
-            // Each entry starts with its index in the top byte and runs eight shift-and-XOR steps
-            // with the polynomial.
-            uint crc = i << 24;
+            // Each entry starts with its index in the low byte and runs eight shift-and-XOR steps
+            // with the reflected polynomial, matching the low-byte-first update in Hash, so the
+            // result is the standard CRC-32.
+            uint crc = i;
             for (uint j = 8; j > 0; j--)
             {
-                if ((crc & 0x80000000) != 0)
-                    crc = (crc << 1) ^ 0x04C11DB7;
+                if ((crc & 1) != 0)
+                    crc = (crc >> 1) ^ 0xEDB88320;
                 else
-                    crc <<= 1;
+                    crc >>= 1;
             }
 
             _crc32_table[i] = crc;

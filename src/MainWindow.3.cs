@@ -1067,15 +1067,14 @@ namespace PathMaster
             {
                 // A start argument is handled at ContextIdle priority, after loading settles. It
                 // is first passed to File_OpenAsync. If it names a folder, the file is closed and
-                // last_folder is set from Path.GetDirectoryName of that path, or to empty when
-                // that returns null.
+                // that folder becomes last_folder, as on a drop.
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, new Action(() =>
                 {
                     File_OpenAsync(start_string, false);
                     if (System.IO.Directory.Exists(start_string))
                     {
                         File_Close();
-                        MachineSettings.last_folder = System.IO.Path.GetDirectoryName(start_string) ?? string.Empty;
+                        MachineSettings.last_folder = start_string;
                         UI.UpdateLeftPanel();
                     }
                 }));

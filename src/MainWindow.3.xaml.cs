@@ -391,14 +391,16 @@ namespace PathMaster
 
         #region MainWindow_PreviewKeyUp
         /// <summary>
-        /// Mirrors the jog and modifier keys of PreviewKeyDown behind the same focus and form gate.
-        /// For each jog key it passes false to the direction setter.
+        /// Mirrors the jog and modifier keys of PreviewKeyDown behind the same focus and form gate,
+        /// which stays open while a direction is held, so a key released after focus moved to the
+        /// MDI box or a form still stops its jog. For each jog key it passes false to the
+        /// direction setter.
         /// </summary>
         private void MainWindow_PreviewKeyUp(object sender, KeyEventArgs e)
         {
             // runtime, button dependent
 
-            if (!focus_rect.IsFocused || MainFrame.Visibility == Visibility.Visible)
+            if ((!focus_rect.IsFocused || MainFrame.Visibility == Visibility.Visible) && axis_control.Speed.IsZero)
             {
                 return;
             }
@@ -578,10 +580,13 @@ namespace PathMaster
                 act_row_h += MC_Speed_Grid.RowDefinitions[act_row].ActualHeight;
             }
 
-            // With the left button down, on a click or drag, the row becomes the selected speed.
-            // Otherwise only the hover highlight follows the pointer.
+            // With the left button down, on a click or drag, the row becomes the selected speed,
+            // clamped to 0..8 like the highlight; the gap row 3 selects nothing. Otherwise only
+            // the hover highlight follows the pointer.
             if (e.LeftButton == MouseButtonState.Pressed)
             {
+                if (act_row == 3) return;
+                act_row = Math.Clamp(act_row, 0, 8);
                 MC_HighlightSpeed(act_row);
                 Axis_Control.SelectedRow = act_row;
                 return;
@@ -878,10 +883,9 @@ namespace PathMaster
             _ = focus_rect.Focus();
             active_controller.SendPause();
             // Waits, with 5000 as the limit, for the pause to be reported and the request cleared.
-            // The result is discarded, so PauseAction runs even if the wait ends without the flags
-            // matching.
-            _ = await WaitForFlag(() => st_paused && !st_pause_requested, 5000);
-            await PauseAction();
+            // PauseAction runs only when the controller confirmed the pause in time.
+            if (await WaitForFlag(() => st_paused && !st_pause_requested, 5000))
+                await PauseAction();
         }
 
         /// <summary>

@@ -422,8 +422,9 @@ public partial class MainWindow
     /// <summary>
     /// Handles tool length words. G43 with H0–H100 uses that tool and consumes the H; G43 without H
     /// calls the overload that takes no tool number. G43.1 takes the first Z word on the line as a
-    /// dynamic value. G43.2 with H adds a tool, and G49 cancels. Returning i past a consumed word
-    /// keeps the outer loop from reading it again; G44–G48 change nothing here.
+    /// dynamic value and removes it, so the second pass reads no Z move from it. G43.2 with H adds
+    /// a tool, and G49 cancels. Returning i past a consumed word keeps the outer loop from reading
+    /// it again; G44–G48 change nothing here.
     /// </summary>
     private static int Process_G43_49(List<G_Cmnd> g_code_commands, MachineState ms, int i, G_Cmnd command)
     {
@@ -454,7 +455,7 @@ public partial class MainWindow
                 if (g_code_commands[j].letter == 'Z')
                 {
                     ms.SetDynamicToolLengthCompensation(g_code_commands[j].value);
-                    i = j;
+                    g_code_commands.RemoveAt(j);
                     break;
                 }
             }

@@ -223,7 +223,7 @@ namespace PathMaster
 
         static readonly float[] red_triangles = [
             0.7f, 0.0f, -0.01f,
-            0.7f, 0.0f, 0.0f,
+            0.7f, 0.0f, 0.01f,
             0.7f, 0.01f, 0.0f,
             0.7f, -0.01f, 0.0f,
             0.7f, 0.0f, -0.01f,
@@ -1032,7 +1032,7 @@ namespace PathMaster
             if (selected_line_end < 0)
             {
                 selected_line_end = line_indexes.FindLastIndex(
-                    x => x == (line_to_find + 1));
+                    x => x == (line_to_find + 1)) + 1;
             }
             // If either search failed, the range is reset to empty.
             if (selected_line_start >= 0 && selected_line_end >= 0)

@@ -55,9 +55,9 @@ namespace PathMaster
 
 		public static void LoadFromFile()
 		{
-			// Clearing first means a missing file or an unreadable line keeps only the entries
-			// read so far; the exception is swallowed, the loop below pads the rest with zeros,
-			// and lines past the 107th are ignored.
+			// Clearing first means a missing or unreadable file keeps only the entries read so
+			// far; the exception is swallowed, the loop below pads the rest with zeros, and lines
+			// past the 107th are ignored. A malformed line reads as a zero offset.
 			_offsets.Clear();
 			try
 			{
@@ -69,7 +69,14 @@ namespace PathMaster
 					{
 						break;
 					}
-					_offsets.Add(MainWindow.Point6F.FromString(value));
+					try
+					{
+						_offsets.Add(MainWindow.Point6F.FromString(value));
+					}
+					catch (FormatException)
+					{
+						_offsets.Add(new MainWindow.Point6F());
+					}
 				}
 			}
 			catch (Exception)
@@ -88,8 +95,9 @@ namespace PathMaster
 				IniFile.EnsureDirectoryExists();
 				System.IO.File.WriteAllLines(file_name, _offsets.ConvertAll((MainWindow.Point6F offs) => offs.ToString()));
 			}
-			catch (Exception)
+			catch (Exception exc)
 			{
+				System.Windows.MessageBox.Show("Error saving offsets: " + exc.Message, "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 			}
 		}
 

@@ -190,12 +190,13 @@ namespace PathMaster
 			}
 			int num = (int)textBox.GetValue(Grid.RowProperty);
 			int elm_pos = (int)textBox.GetValue(Grid.ColumnProperty) - 1;
-			// The offset is stored only when the cleaned text parses with the invariant culture.
+			// The offset is stored only when the cleaned text parses with the invariant culture;
+			// the box then shows the stored value either way.
 			if (float.TryParse(Formatter.Clean_FPText(textBox.Text), NumberStyles.Float, ic, out var result))
 			{
 				Offsets.SetElm(num + 54, elm_pos, result);
 			}
-			textBox.Text = result.ToString("0.000###", ic);
+			textBox.Text = Offsets.GetElm(num + 54, elm_pos).ToString("0.000###", ic);
 			UI.UpdateCoords();
 			UI.UpdateActGCodes();
 			MainWindow.Update3D();

@@ -43,13 +43,13 @@ namespace PathMaster
         {
             MachineSettings.set_def_f_val = Set_F_val.IsChecked.GetValueOrDefault();
             MachineSettings.set_100_fro = Set_100_FRO.IsChecked.GetValueOrDefault();
-            // TryParse writes straight into the stored field, so an empty or unparsable box stores
-            // 0 rather than keeping the previous value.
-            double.TryParse(F_val_TB.Text, NumberStyles.Float, ic, out MachineSettings.def_f_val);
+            // A value is replaced only when its text parses, so an empty or unparsable box keeps
+            // the previous value.
+            if (double.TryParse(F_val_TB.Text, NumberStyles.Float, ic, out double val)) MachineSettings.def_f_val = val;
 
             MachineSettings.set_def_s_val = Set_S_val.IsChecked.GetValueOrDefault();
             MachineSettings.set_100_sro = Set_100_SRO.IsChecked.GetValueOrDefault();
-            double.TryParse(S_val_TB.Text, NumberStyles.Float, ic, out MachineSettings.def_s_val);
+            if (double.TryParse(S_val_TB.Text, NumberStyles.Float, ic, out val)) MachineSettings.def_s_val = val;
 
             // Each pair maps to a code, and if neither button is checked the second code wins,
             // e.g. 21 for units.

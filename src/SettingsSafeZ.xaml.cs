@@ -40,10 +40,13 @@ namespace PathMaster
             if (IWC_RB.IsChecked == true) MachineSettings.safe_z_sourcce = 2;
             if (RA_RB.IsChecked == true) MachineSettings.safe_z_sourcce = 3;
 
-            double.TryParse(IAC_TB.Text, NumberStyles.Float, ic, out MachineSettings.safe_z_mc);
-            double.TryParse(IWC_TB.Text, NumberStyles.Float, ic, out MachineSettings.safe_z_wc);
-            double.TryParse(RA_TB.Text, NumberStyles.Float, ic, out MachineSettings.safe_z_app);
-            double.TryParse(MaxZ_TB.Text, NumberStyles.Float, ic, out MachineSettings.safe_z_max);
+            // A height is replaced only when its text parses; an empty or unparsable box leaves the
+            // stored height unchanged.
+            double val;
+            if (double.TryParse(IAC_TB.Text, NumberStyles.Float, ic, out val)) MachineSettings.safe_z_mc = val;
+            if (double.TryParse(IWC_TB.Text, NumberStyles.Float, ic, out val)) MachineSettings.safe_z_wc = val;
+            if (double.TryParse(RA_TB.Text, NumberStyles.Float, ic, out val)) MachineSettings.safe_z_app = val;
+            if (double.TryParse(MaxZ_TB.Text, NumberStyles.Float, ic, out val)) MachineSettings.safe_z_max = val;
 
             MainWindow.Update3D();
 

@@ -120,8 +120,9 @@ namespace PathMaster
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                System.Windows.MessageBox.Show("Error saving tools: " + exc.Message, "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
     }

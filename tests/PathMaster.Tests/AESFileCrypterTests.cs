@@ -28,6 +28,8 @@ namespace PathMaster.Tests
             byte[] dec = aes.DecryptCbc(enc, IV, PaddingMode.Zeros);
             Assert.Equal(plain, dec[..plain.Length]);
             Assert.All(dec[plain.Length..], b => Assert.Equal(0, b));
+
+            Assert.Throws<ArgumentException>(() => new AESFileCrypter(Key[..16], IV));
         }
 
         [Fact]

@@ -65,12 +65,11 @@ namespace PathMaster.Tests
         }
 
         [Fact]
-        public void Crc32UsesItsOwnTable()
+        public void Crc32IsTheStandardChecksumOfTheFirstLenBytes()
         {
             var crc = new Crc32();
-            // 0xFE selects table entry 1, the polynomial itself.
-            Assert.Equal(0xFBC11DB7u, crc.Hash(new byte[] { 0xFE }, 1));
-            Assert.Equal(0xFF000000u, crc.Hash(new byte[] { 0xFF, 0x12 }, 1));
+            byte[] check = System.Text.Encoding.ASCII.GetBytes("123456789?");
+            Assert.Equal(0xCBF43926u, crc.Hash(check, 9));
             Assert.Equal(0u, crc.Hash(new byte[] { 0x12 }, 0));
         }
     }
