@@ -1034,7 +1034,7 @@ namespace PathMaster
                 selected_line_end = line_indexes.FindLastIndex(
                     x => x == (line_to_find + 1)) + 1;
             }
-            // If either search failed, the range is reset to empty.
+            // If the line has no vertex, the start search fails and the range is reset to empty.
             if (selected_line_start >= 0 && selected_line_end >= 0)
                 return;
             selected_line_start = 0;
