@@ -16,19 +16,19 @@ namespace PathMaster
 
 public class FirmwareManager
 {
-    private RemoteController dq;
+    private RemoteController controller;
     private bool is_updating;
     private readonly object update_lock;
 
     public FirmwareManager(RemoteController controller)
     {
-        dq = controller;
+        this.controller = controller;
         update_lock = new object();
     }
 
     public async Task CheckAndUpdateFirmwareAsync()
     {
-        if (!MachineSettings.auto_update_enabled || !dq.Connected())
+        if (!MachineSettings.auto_update_enabled || !controller.Connected())
         {
             return;
         }
@@ -65,14 +65,14 @@ public class FirmwareManager
             }
 
             // 2. Подготовка к проверке файлов в контроллере
-            dq.RequestFirmwareName();
+            controller.RequestFirmwareName();
             
             // Ждем получения имени прошивки от контроллера
             for (int i = 0; i < 10; i++) // Таймаут 1 секунда
             {
                 // Polls ten times 100 ms apart; if no name arrives in that time, the name check
                 // adds nothing to need_update.
-                string current_firmware = dq.GetCurrentFirmwareName();
+                string current_firmware = controller.GetCurrentFirmwareName();
                 if (!string.IsNullOrEmpty(current_firmware))
                 {                   
                     if (current_firmware != MachineSettings.last_firmware_name)
@@ -111,16 +111,16 @@ public class FirmwareManager
 
     private async Task UpdateFirmwareAsync(string firmware_path)
     {
-        MainWindow.update_window ??= new UpdateWindow(dq) { Visibility = Visibility.Hidden };
+        MainWindow.update_window ??= new UpdateWindow(controller) { Visibility = Visibility.Hidden };
         UpdateWindow update_window = MainWindow.update_window;
         update_window.selected_file_path = firmware_path;
         // Calls the click handler directly so the update starts as if the button were pressed,
         // without showing the window.
         update_window.UpdateButton_Click(update_window.UpdateButton, new());
 
-        // Waits as long as dq.update stays true, then closes the window and clears the shared
+        // Waits as long as controller.update stays true, then closes the window and clears the shared
         // reference so the next update builds a fresh one.
-        while (dq.update)
+        while (controller.update)
         {
             await Task.Delay(100);
         }

@@ -350,7 +350,7 @@ namespace PathMaster
 			}
 			set
 			{
-				colant_mode_changed = true;
+				coolant_mode_changed = true;
 				switch (value)
 				{
 				case PathMaster.CoolantMode.Mist:
@@ -385,7 +385,7 @@ namespace PathMaster
 			}
 			set
 			{
-				// Unlike the CoolantMode setter, this leaves colant_mode_changed untouched and
+				// Unlike the CoolantMode setter, this leaves coolant_mode_changed untouched and
 				// sends only on an actual change.
 				if (_m07 != value)
 				{
@@ -520,7 +520,7 @@ namespace PathMaster
 			}
 			set
 			{
-				if (_offset_num_selected != 53)
+				if (_offset_num_selected != Offsets.ZERO_OFFSET)
 				{
 					Offsets.Set(_offset_num_selected, value);
 				}
@@ -537,7 +537,7 @@ namespace PathMaster
 			{
 				// Valid numbers run from 53, the zero offset, to 160, because 54 plus the 107
 				// stored offsets ends there; anything else throws before the field changes.
-				if (value < 53 || value >= 161)
+				if (value < Offsets.ZERO_OFFSET || value >= Offsets.OFFSET_START + Offsets.MAX_OFFSETS)
 				{
 					throw new ArgumentOutOfRangeException("value");
 				}
@@ -551,7 +551,7 @@ namespace PathMaster
 
 		public void SetActOffsElm(int elm_pos, float val)
 		{
-			if (_offset_num_selected != 53)
+			if (_offset_num_selected != Offsets.ZERO_OFFSET)
 			{
 				Offsets.SetElm(_offset_num_selected, elm_pos, val);
 			}
@@ -635,7 +635,7 @@ namespace PathMaster
 
 		public bool active_tool_number_changed;
 
-		public bool colant_mode_changed;
+		public bool coolant_mode_changed;
 
 		public bool dwell_requested;
 
@@ -701,8 +701,8 @@ namespace PathMaster
 
 		public uint saved_axis_changes;
 
-		public MainWindow.Point6F _previous_sign;
+		public MainWindow.Point6F previous_sign;
 
-		public MainWindow.Point6F _previous_uncompensated_point;
+		public MainWindow.Point6F previous_uncompensated_point;
 	}
 }

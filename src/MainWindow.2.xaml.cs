@@ -760,8 +760,8 @@ namespace PathMaster
             machine.saved_abs = abs;
             ms.offset = abs - ms.ActiveToolCompensation;
             ms.prev_offset = ms.offset;
-            ms._previous_uncompensated_point = abs;
-            ms._previous_sign = new();
+            ms.previous_uncompensated_point = abs;
+            ms.previous_sign = new();
             ms.axis_changes = 0;
             ms.new_coord = new Point6F();
             ms.prev_coord = ms.new_coord;

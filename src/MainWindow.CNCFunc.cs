@@ -148,8 +148,8 @@ public partial class MainWindow
         ms.new_coord = new Point6F();
         ms.prev_coord = ms.new_coord;
 
-        ms._previous_uncompensated_point = abs;
-        ms._previous_sign = new Point6F();
+        ms.previous_uncompensated_point = abs;
+        ms.previous_sign = new Point6F();
 
         ClearArrays();
 
@@ -771,16 +771,16 @@ public partial class MainWindow
         // play before the real move.
         if (MachineSettings.enable_backlash_compensation)
         {
-            Point6F sign = (uncompensated_point - ms._previous_uncompensated_point).Sign;
+            Point6F sign = (uncompensated_point - ms.previous_uncompensated_point).Sign;
             Point6F compensation = sign * (MachineSettings.ms_backlash / 2f);
 
-            if (sign.NotSame(ms._previous_sign))
+            if (sign.NotSame(ms.previous_sign))
             {
-                motion_data.Add(new Motion(ms.line_num, ms._previous_uncompensated_point + compensation, feedrate, float.PositiveInfinity, 0));
+                motion_data.Add(new Motion(ms.line_num, ms.previous_uncompensated_point + compensation, feedrate, float.PositiveInfinity, 0));
             }
 
-            ms._previous_uncompensated_point = uncompensated_point;
-            ms._previous_sign = sign;
+            ms.previous_uncompensated_point = uncompensated_point;
+            ms.previous_sign = sign;
             compensated_point += compensation;
         }
 
@@ -827,11 +827,11 @@ public partial class MainWindow
             ms.spindle_mode_changed = false;
         }
 
-        if (ms.colant_mode_changed)
+        if (ms.coolant_mode_changed)
         {
             Motion motion = CreateMotion(1000 + (int)ms.CoolantMode, 0);
             motion_data.Add(motion);
-            ms.colant_mode_changed = false;
+            ms.coolant_mode_changed = false;
         }
 
         if (ms.active_tool_compensation_changed)

@@ -62,8 +62,7 @@ namespace PathMaster
 			try
 			{
 				IniFile.EnsureDirectoryExists();
-				string[] array = System.IO.File.ReadAllLines(file_name);
-				foreach (string value in array)
+				foreach (string line in System.IO.File.ReadAllLines(file_name))
 				{
 					if (_offsets.Count >= MAX_OFFSETS)
 					{
@@ -71,7 +70,7 @@ namespace PathMaster
 					}
 					try
 					{
-						_offsets.Add(MainWindow.Point6F.FromString(value));
+						_offsets.Add(MainWindow.Point6F.FromString(line));
 					}
 					catch (FormatException)
 					{

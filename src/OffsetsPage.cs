@@ -29,17 +29,16 @@ namespace PathMaster
 		private void Thumb_DragDelta(object sender, DragDeltaEventArgs e)
 		{
 			Thumb thumb = e.OriginalSource as Thumb;
-			if ((object)thumb == null)
+			if (thumb == null)
 			{
 				return;
 			}
 			ScrollBar scrollBar = thumb.TemplatedParent as ScrollBar;
-			if ((object)scrollBar != null)
+			if (scrollBar != null)
 			{
 				// Moves the scroll bar by the drag distance, clamped so the value stays between
 				// Minimum and Maximum.
-				double num = Math.Max(scrollBar.Minimum, Math.Min(scrollBar.Maximum, scrollBar.Value + e.VerticalChange));
-				scrollBar.Value = num;
+				scrollBar.Value = Math.Max(scrollBar.Minimum, Math.Min(scrollBar.Maximum, scrollBar.Value + e.VerticalChange));
 			}
 		}
 
@@ -49,20 +48,20 @@ namespace PathMaster
 			HighlightActiveOffsetLine();
 		}
 
-		private void Add_Lines(int first = 0, int last = 106)
+		private void Add_Lines(int first = 0, int last = Offsets.MAX_OFFSETS - 1)
 		{
 			// All 107 row definitions are created on the first call, so rows built later by the
 			// deferred call already have their place in the grid.
-			while (OffsetsGrid.RowDefinitions.Count < 107)
+			while (OffsetsGrid.RowDefinitions.Count < Offsets.MAX_OFFSETS)
 			{
 				OffsetsGrid.RowDefinitions.Add(new RowDefinition
 				{
 					MinHeight = 40.0
 				});
 			}
-			for (int num = first; num <= last; num++)
+			for (int row = first; row <= last; row++)
 			{
-				int offset_num = num - 6;
+				int offset_num = row - 6;
 				Label label = new Label();
 				label.Foreground = new SolidColorBrush(Colors.Silver);
 				label.BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0);
@@ -70,20 +69,18 @@ namespace PathMaster
 				label.Padding = new Thickness(10.0, 5.0, 5.0, 5.0);
 				label.VerticalContentAlignment = VerticalAlignment.Center;
 				label.Content = "G54 P" + offset_num;
-				Label label2 = label;
-				Color color = ((num % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
-				label2.Background = new SolidColorBrush(color);
+				Color color = ((row % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
+				label.Background = new SolidColorBrush(color);
 				// Rows 0 to 5 read G54 to G59; from row 6 on the label reads G54 P plus the row
 				// minus 6, e.g. row 10 shows G54 P4 while its values come from offset 64.
-				if (num <= 5)
+				if (row <= 5)
 				{
-					offset_num = 54 + num;
-					string content = "G" + offset_num;
-					label2.Content = content;
+					offset_num = Offsets.OFFSET_START + row;
+					label.Content = "G" + offset_num;
 				}
-				label2.SetValue(Grid.RowProperty, num);
-				label2.MouseDown += Labels_MouseDown;
-				OffsetsGrid.Children.Add(label2);
+				label.SetValue(Grid.RowProperty, row);
+				label.MouseDown += Labels_MouseDown;
+				OffsetsGrid.Children.Add(label);
 				for (int i = 0; i < 6; i++)
 				{
 					TextBox textBox = new TextBox();
@@ -96,21 +93,20 @@ namespace PathMaster
 					textBox.HorizontalContentAlignment = HorizontalAlignment.Right;
 					textBox.SelectionBrush = new SolidColorBrush(Colors.White);
 					textBox.SelectionOpacity = 0.25;
-					TextBox textBox2 = textBox;
 					// Column 1 holds element 0, since the label takes column 0; "0.000###" shows
 					// three to six decimals, e.g. 1.5 becomes 1.500.
-					double datum = Offsets.Get(num + 54)[i];
-					textBox2.Text = datum.ToString("0.000###", ic);
-					color = ((num % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
-					textBox2.Background = new SolidColorBrush(color);
-					textBox2.SetValue(Grid.RowProperty, num);
-					textBox2.SetValue(Grid.ColumnProperty, i + 1);
-					textBox2.SetValue(ScrollViewer.PanningModeProperty, PanningMode.None);
-					textBox2.TextChanged += TB_TextChanged;
-					textBox2.LostFocus += TB_LostFocus;
-					textBox2.MouseDoubleClick += TB_DoubleClick;
-					textBox2.KeyDown += TB_KeyDown;
-					OffsetsGrid.Children.Add(textBox2);
+					double datum = Offsets.Get(row + Offsets.OFFSET_START)[i];
+					textBox.Text = datum.ToString("0.000###", ic);
+					color = ((row % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
+					textBox.Background = new SolidColorBrush(color);
+					textBox.SetValue(Grid.RowProperty, row);
+					textBox.SetValue(Grid.ColumnProperty, i + 1);
+					textBox.SetValue(ScrollViewer.PanningModeProperty, PanningMode.None);
+					textBox.TextChanged += TB_TextChanged;
+					textBox.LostFocus += TB_LostFocus;
+					textBox.MouseDoubleClick += TB_DoubleClick;
+					textBox.KeyDown += TB_KeyDown;
+					OffsetsGrid.Children.Add(textBox);
 				}
 			}
 		}
@@ -119,13 +115,13 @@ namespace PathMaster
 		{
 			foreach (Label item in OffsetsGrid.Children.OfType<Label>())
 			{
-				int num = (int)item.GetValue(Grid.RowProperty);
-				Color color = ((num % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
+				int row = (int)item.GetValue(Grid.RowProperty);
+				Color color = ((row % 2 == 0) ? Color.FromArgb(64, 0, 0, 0) : Color.FromArgb(92, 0, 0, 0));
 				item.Background = new SolidColorBrush(color);
 				item.Foreground = new SolidColorBrush(Colors.Silver);
 				// Only the row whose number plus 54 equals the selected offset is lit; with 53
 				// selected no row matches, and the G53 label below is lit instead.
-				if (num + 54 == MainWindow.machine.OffsetNum)
+				if (row + Offsets.OFFSET_START == MainWindow.machine.OffsetNum)
 				{
 					item.Background = new SolidColorBrush(Color.FromRgb(7, 140, 230));
 					item.Foreground = new SolidColorBrush(Colors.White);
@@ -134,7 +130,7 @@ namespace PathMaster
 			}
 			G53Label.Background = new SolidColorBrush(Colors.Transparent);
 			G53Label.Foreground = new SolidColorBrush(Colors.Silver);
-			if (MainWindow.machine.OffsetNum == 53)
+			if (MainWindow.machine.OffsetNum == Offsets.ZERO_OFFSET)
 			{
 				G53Label.Background = new SolidColorBrush(Color.FromRgb(7, 140, 230));
 				G53Label.Foreground = new SolidColorBrush(Colors.White);
@@ -155,7 +151,7 @@ namespace PathMaster
 			{
 				offset_num = -1;
 			}
-			MainWindow.machine.OffsetNum = offset_num + 54;
+			MainWindow.machine.OffsetNum = offset_num + Offsets.OFFSET_START;
 			UI.UpdateCoords();
 			UI.UpdateActGCodes();
 			MainWindow.Update3D();
@@ -168,10 +164,10 @@ namespace PathMaster
 			Add_Lines(0, 11);
 			HighlightActiveOffsetLine();
 			Dispatcher.BeginInvoke(() => {
-								Add_Lines(12, 106);
+								Add_Lines(12, Offsets.MAX_OFFSETS - 1);
 								HighlightActiveOffsetLine();
 								UpdateFields();
-			}, System.Windows.Threading.DispatcherPriority.Background, Array.Empty<object>());
+			}, System.Windows.Threading.DispatcherPriority.Background);
 		}
 
 		private void TB_DoubleClick(object sender, MouseButtonEventArgs e)
@@ -188,15 +184,15 @@ namespace PathMaster
 			{
 				return;
 			}
-			int num = (int)textBox.GetValue(Grid.RowProperty);
+			int row = (int)textBox.GetValue(Grid.RowProperty);
 			int elm_pos = (int)textBox.GetValue(Grid.ColumnProperty) - 1;
 			// The offset is stored only when the cleaned text parses with the invariant culture;
 			// the box then shows the stored value either way.
 			if (float.TryParse(Formatter.Clean_FPText(textBox.Text), NumberStyles.Float, ic, out var result))
 			{
-				Offsets.SetElm(num + 54, elm_pos, result);
+				Offsets.SetElm(row + Offsets.OFFSET_START, elm_pos, result);
 			}
-			textBox.Text = Offsets.GetElm(num + 54, elm_pos).ToString("0.000###", ic);
+			textBox.Text = Offsets.GetElm(row + Offsets.OFFSET_START, elm_pos).ToString("0.000###", ic);
 			UI.UpdateCoords();
 			UI.UpdateActGCodes();
 			MainWindow.Update3D();
@@ -211,9 +207,9 @@ namespace PathMaster
 				string text = Formatter.Clean_FPText(textBox.Text);
 				// The caret moves by the change in length, e.g. with the caret at 5 and one
 				// character removed it lands on 4, never below 0.
-				int num = textBox.CaretIndex + (text.Length - textBox.Text.Length);
+				int caret = textBox.CaretIndex + (text.Length - textBox.Text.Length);
 				textBox.Text = text;
-				textBox.CaretIndex = Math.Max(0, num);
+				textBox.CaretIndex = Math.Max(0, caret);
 			}
 		}
 
@@ -221,12 +217,12 @@ namespace PathMaster
 		{
 			foreach (TextBox item in OffsetsGrid.Children.OfType<TextBox>())
 			{
-				int num = (int)item.GetValue(Grid.RowProperty);
+				int row = (int)item.GetValue(Grid.RowProperty);
 				int elm_pos = (int)item.GetValue(Grid.ColumnProperty) - 1;
 				// Focused boxes are skipped so an edit in progress is not overwritten.
 				if (!item.IsFocused)
 				{
-					double datum = Offsets.Get(num + 54)[elm_pos];
+					double datum = Offsets.Get(row + Offsets.OFFSET_START)[elm_pos];
 					item.Text = datum.ToString("0.000###", ic);
 				}
 			}
@@ -248,10 +244,6 @@ namespace PathMaster
 
 		private void Border_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
 		{
-			ManipulationDelta deltaManipulation = e.DeltaManipulation;
-			_ = deltaManipulation.Scale;
-			_ = deltaManipulation.Rotation;
-			_ = deltaManipulation.Translation;
 		}
 
 		private readonly CultureInfo ic = CultureInfo.InvariantCulture;

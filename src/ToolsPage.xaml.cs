@@ -40,11 +40,11 @@ namespace PathMaster
         /// column 0 and text boxes in columns 1 to 6, and calling it again for a range already
         /// built adds a second set of controls.
         /// </summary>
-        private void Add_Lines(int first = 0, int last = 99)
+        private void Add_Lines(int first = 0, int last = Tools.MAX_TOOLS - 1)
         {
             // All 100 row definitions are made on the first call, whatever range is asked for, so
             // the controls of a later batch have rows to land in.
-            while (ToolsGrid.RowDefinitions.Count < 100)
+            while (ToolsGrid.RowDefinitions.Count < Tools.MAX_TOOLS)
             {
                 ToolsGrid.RowDefinitions.Add(new RowDefinition
                 {
@@ -224,10 +224,10 @@ namespace PathMaster
                 // The caret keeps its distance from the end of the text: "12a3" with the caret at
                 // 4, cleaned to "123", gives 4 + (3 - 4) = 3, and Math.Max keeps it from going
                 // below 0.
-                var a = tb.CaretIndex + (t.Length - tb.Text.Length);
+                var caret = tb.CaretIndex + (t.Length - tb.Text.Length);
 
                 tb.Text = t;
-                tb.CaretIndex = Math.Max(0, a);
+                tb.CaretIndex = Math.Max(0, caret);
 
                 try
                 {
@@ -321,10 +321,10 @@ namespace PathMaster
 
                 // Same caret rule as on commit, applied on every change so the box is cleaned
                 // while the user types.
-                var a = tb.CaretIndex + (t.Length - tb.Text.Length);
+                var caret = tb.CaretIndex + (t.Length - tb.Text.Length);
 
                 tb.Text = t;
-                tb.CaretIndex = Math.Max(0, a);
+                tb.CaretIndex = Math.Max(0, caret);
             }
         }
 
@@ -338,7 +338,7 @@ namespace PathMaster
             UpdateAllFields();
 
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => {
-                Add_Lines(12, 99);
+                Add_Lines(12, Tools.MAX_TOOLS - 1);
                 HighlightLine(MainWindow.machine.ActiveToolNumber);
                 UpdateAllFields();
             }));
