@@ -423,7 +423,7 @@ namespace PathMaster
                         {
                             setting.Value = MainWindow.Point6F.Parse(iniValue);
                         }
-                        else if (setting.Type != (Type?)null)
+                        else if (setting.Type != null)
                         {
                             // Other types, such as int, bool and string, go through
                             // Convert.ChangeType with the current culture. For bool, "True" and
@@ -604,7 +604,7 @@ namespace PathMaster
         [SettingAttribute("Pause_Action", "Safe Z Settings")]
         public static int pause_action = 3; // none; reset on G0 in z; on G0 and G1 in z; on feedhold 
         [SettingAttribute("Safe_Z_Sourcce", "Safe Z Settings")]
-        public static int safe_z_sourcce = 3; // none; machine coords; Go to work coords Z in machine z; Work Z relative to current Work Z in active orders
+        public static int safe_z_source = 3; // none; machine coords; Go to work coords Z in machine z; Work Z relative to current Work Z in active orders
         [SettingAttribute("Safe_Z_in_Machine_Coords", "Safe Z Settings")]
         public static double safe_z_mc = -50;
         [SettingAttribute("Safe_Z_in_Work_Coords", "Safe Z Settings")]
@@ -738,12 +738,11 @@ namespace PathMaster
         /// </summary>
         public static void SetExtensionsFromString(string input)
         {
-            var extensions = input.Split(separatorArray, StringSplitOptions.RemoveEmptyEntries)
+            var extensions = input.Split(separator, StringSplitOptions.RemoveEmptyEntries)
                                   .Select(ext => ext.TrimStart('.'))
                                   .Distinct(StringComparer.OrdinalIgnoreCase);
             file_extensions = string.Join(";", extensions);
         }
-        private static readonly char[] separatorArray = [',', ';', ' '];
         [SettingAttribute("MPG_Enabled", "MPG Settings")]
         public static bool mpg_enabled = false;
         [SettingAttribute("MPG_Reset_Enabled", "MPG Settings")]

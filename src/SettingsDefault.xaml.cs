@@ -73,8 +73,8 @@ namespace PathMaster
                 // The P number is stored as 60 plus the number capped at 100: P5 gives 65, P250
                 // gives 160, and a blank box parses to 0 and gives 60. Update_RB_and_Fields
                 // subtracts the 60 again.
-                int.TryParse(GPX_TB.Text, NumberStyles.Integer, ic, out int result1);
-                MachineSettings.def_offset = Math.Min(result1, 100) + 60;
+                int.TryParse(GPX_TB.Text, NumberStyles.Integer, ic, out int p_number);
+                MachineSettings.def_offset = Math.Min(p_number, 100) + 60;
             }
             UI.UpdateCoords(); // Need to rebuild the coord control data
             UI.UpdateActGCodes(); 

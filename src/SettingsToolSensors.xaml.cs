@@ -71,11 +71,11 @@ namespace PathMaster
             // The position changes only when X, Y and Z all parse; if any one fails, none is
             // written. The values are narrowed to float, and the last three components are always
             // set to 0.
-            if (double.TryParse(ToolSensorX_TB.Text, System.Globalization.NumberStyles.Float, ic, out double xxx) &&
-                double.TryParse(ToolSensorY_TB.Text, System.Globalization.NumberStyles.Float, ic, out double yyy) &&
-                double.TryParse(ToolSensorZ_TB.Text, System.Globalization.NumberStyles.Float, ic, out double zzz))
+            if (double.TryParse(ToolSensorX_TB.Text, System.Globalization.NumberStyles.Float, ic, out double x) &&
+                double.TryParse(ToolSensorY_TB.Text, System.Globalization.NumberStyles.Float, ic, out double y) &&
+                double.TryParse(ToolSensorZ_TB.Text, System.Globalization.NumberStyles.Float, ic, out double z))
             {
-                MachineSettings.tool_sensor_position = new Point6F((float)xxx, (float)yyy, (float)zzz, 0, 0, 0);
+                MachineSettings.tool_sensor_position = new Point6F((float)x, (float)y, (float)z, 0, 0, 0);
             }
             // A null check state is stored as false.
             MachineSettings.tool_sensor_show_in_3d = ToolSensorShow3D_CB.IsChecked.GetValueOrDefault();
