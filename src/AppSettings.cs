@@ -604,7 +604,7 @@ namespace PathMaster
         [SettingAttribute("Pause_Action", "Safe Z Settings")]
         public static int pause_action = 3; // none; reset on G0 in z; on G0 and G1 in z; on feedhold 
         [SettingAttribute("Safe_Z_Sourcce", "Safe Z Settings")]
-        public static int safe_z_source = 3; // none; machine coords; Go to work coords Z in machine z; Work Z relative to current Work Z in active orders
+        public static int safe_z_sourcce = 3; // none; machine coords; Go to work coords Z in machine z; Work Z relative to current Work Z in active orders
         [SettingAttribute("Safe_Z_in_Machine_Coords", "Safe Z Settings")]
         public static double safe_z_mc = -50;
         [SettingAttribute("Safe_Z_in_Work_Coords", "Safe Z Settings")]

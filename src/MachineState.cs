@@ -350,7 +350,7 @@ namespace PathMaster
 			}
 			set
 			{
-				coolant_mode_changed = true;
+				colant_mode_changed = true;
 				switch (value)
 				{
 				case PathMaster.CoolantMode.Mist:
@@ -385,7 +385,7 @@ namespace PathMaster
 			}
 			set
 			{
-				// Unlike the CoolantMode setter, this leaves coolant_mode_changed untouched and
+				// Unlike the CoolantMode setter, this leaves colant_mode_changed untouched and
 				// sends only on an actual change.
 				if (_m07 != value)
 				{
@@ -635,7 +635,7 @@ namespace PathMaster
 
 		public bool active_tool_number_changed;
 
-		public bool coolant_mode_changed;
+		public bool colant_mode_changed;
 
 		public bool dwell_requested;
 

@@ -175,7 +175,7 @@ namespace PathMaster
         /// </summary>
         public static float SafeZ(float pause_point_z)
         {
-            return MachineSettings.safe_z_source switch
+            return MachineSettings.safe_z_sourcce switch
             {
                 1 => (float)MachineSettings.safe_z_mc,
                 2 => (float)Math.Min(MachineSettings.safe_z_max, machine.ActOffs.Z + machine.ActiveToolCompensation.Z + MachineSettings.safe_z_wc),

@@ -827,11 +827,11 @@ public partial class MainWindow
             ms.spindle_mode_changed = false;
         }
 
-        if (ms.coolant_mode_changed)
+        if (ms.colant_mode_changed)
         {
             Motion motion = CreateMotion(1000 + (int)ms.CoolantMode, 0);
             motion_data.Add(motion);
-            ms.coolant_mode_changed = false;
+            ms.colant_mode_changed = false;
         }
 
         if (ms.active_tool_compensation_changed)

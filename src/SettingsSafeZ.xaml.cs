@@ -36,9 +36,9 @@ namespace PathMaster
             if (Pause_Stop_Raise.IsChecked == true) MachineSettings.pause_action =
                3;
 
-            if (IAC_RB.IsChecked == true) MachineSettings.safe_z_source = 1;
-            if (IWC_RB.IsChecked == true) MachineSettings.safe_z_source = 2;
-            if (RA_RB.IsChecked == true) MachineSettings.safe_z_source = 3;
+            if (IAC_RB.IsChecked == true) MachineSettings.safe_z_sourcce = 1;
+            if (IWC_RB.IsChecked == true) MachineSettings.safe_z_sourcce = 2;
+            if (RA_RB.IsChecked == true) MachineSettings.safe_z_sourcce = 3;
 
             // A height is replaced only when its text parses; an empty or unparsable box leaves the
             // stored height unchanged.
@@ -85,9 +85,9 @@ namespace PathMaster
             Pause_Stop.IsChecked = MachineSettings.pause_action == 2;
             Pause_Stop_Raise.IsChecked = MachineSettings.pause_action == 3;
 
-            IAC_RB.IsChecked = MachineSettings.safe_z_source == 1;
-            IWC_RB.IsChecked = MachineSettings.safe_z_source == 2;
-            RA_RB.IsChecked = MachineSettings.safe_z_source == 3;
+            IAC_RB.IsChecked = MachineSettings.safe_z_sourcce == 1;
+            IWC_RB.IsChecked = MachineSettings.safe_z_sourcce == 2;
+            RA_RB.IsChecked = MachineSettings.safe_z_sourcce == 3;
 
             // '0.0##' shows at least one and at most three decimals: 5 appears as '5.0' and
             // 1.23456 as '1.235'.
