@@ -308,7 +308,7 @@ public partial class MainWindow
                     int tool_num = (int)command.value;
                     // T outside 0–100 is ignored; continue moves to the next word just as break
                     // would.
-                    if (tool_num is < 0 or > 100) continue;
+                    if (tool_num is < 0 or > Tools.MAX_TOOLS) continue;
                     ms.selected_tool_number = tool_num;
                     break;
                 }
@@ -400,10 +400,10 @@ public partial class MainWindow
         int os_number = (int)command.value;
         if (i + 1 < g_code_commands.Count)
         {
-            if (g_code_commands[i + 1].letter == 'P' && command.value >= 54)
+            if (g_code_commands[i + 1].letter == 'P' && command.value >= Offsets.OFFSET_START)
             {
                 int p_value = (int)g_code_commands[i + 1].value;
-                if (p_value is >= 0 and < 107)
+                if (p_value is >= 0 and < Offsets.MAX_OFFSETS)
                 {
                     os_number += p_value;
                 }
@@ -436,7 +436,7 @@ public partial class MainWindow
             if (i + 1 < g_code_commands.Count && g_code_commands[i + 1].letter == 'H')
             {
                 int tool_num = (int)g_code_commands[i + 1].value;
-                if (tool_num is >= 0 and <= 100)
+                if (tool_num is >= 0 and <= Tools.MAX_TOOLS)
                 {
                     ms.ActivateToolLengthCompensation(tool_num);
                     i++;
@@ -465,7 +465,7 @@ public partial class MainWindow
             if (i + 1 < g_code_commands.Count && g_code_commands[i + 1].letter == 'H')
             {
                 int tool_num = (int)g_code_commands[i + 1].value;
-                if (tool_num is >= 0 and <= 100)
+                if (tool_num is >= 0 and <= Tools.MAX_TOOLS)
                 {
                     ms.AddToolLengthCompensation(tool_num);
                     i++;
@@ -575,11 +575,11 @@ public partial class MainWindow
 
         if (ms.incremental)
         {
-            ms.new_coord[index] = (float)(ms.prev_coord[index] + scaled_value);
+            ms.new_coord[index] = ms.prev_coord[index] + scaled_value;
         }
         else
         {
-            ms.new_coord[index] = (float)scaled_value;
+            ms.new_coord[index] = scaled_value;
         }
 
         if (!ms.incremental)
@@ -807,37 +807,32 @@ public partial class MainWindow
         // Process all service messages first
         if (ms.active_tool_number_changed)
         {
-            Motion motion = CreateMotion(1006, ms.ActiveToolNumber);
-            motion_data.Add(motion);
+            motion_data.Add(CreateMotion(1006, ms.ActiveToolNumber));
             ms.active_tool_number_changed = false;
         }
 
         if (ms.dwell_requested)
         {
-            Motion motion = CreateMotion(2004, ms.p_val);
-            motion_data.Add(motion);
+            motion_data.Add(CreateMotion((int)GCode.CMD.Code.DwellTime, ms.p_val));
             ms.dwell_requested = false;
         }
 
         if (ms.spindle_val_changed || ms.spindle_mode_changed)
         {
-            Motion motion = CreateMotion(1000 + (int)ms.SpindleMode, ms.SpindleVal);
-            motion_data.Add(motion);
+            motion_data.Add(CreateMotion(1000 + (int)ms.SpindleMode, ms.SpindleVal));
             ms.spindle_val_changed = false;
             ms.spindle_mode_changed = false;
         }
 
         if (ms.colant_mode_changed)
         {
-            Motion motion = CreateMotion(1000 + (int)ms.CoolantMode, 0);
-            motion_data.Add(motion);
+            motion_data.Add(CreateMotion(1000 + (int)ms.CoolantMode, 0));
             ms.colant_mode_changed = false;
         }
 
         if (ms.active_tool_compensation_changed)
         {
-            Motion motion = CreateMotion(1043, ms.ActiveToolCompensation.Z);
-            motion_data.Add(motion);
+            motion_data.Add(CreateMotion(1043, ms.ActiveToolCompensation.Z));
             ms.active_tool_compensation_changed = false;
         }
 

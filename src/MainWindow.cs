@@ -683,7 +683,7 @@ namespace PathMaster
             GL.Color4(0.25f, 0.5f, 1.0f, 0.25f);
             // The first ten points are drawn as one connected strip and the rest as separate
             // segment pairs.
-            var points = cl(MachineSettings.ms_soft_min.ToFloat, MachineSettings.ms_soft_max.ToFloat);
+            var points = SoftLimitBoxPoints(MachineSettings.ms_soft_min.ToFloat, MachineSettings.ms_soft_max.ToFloat);
             GL.Begin(PrimitiveType.LineStrip);
             for (int i = 0; i < 10; i++)
             {
@@ -817,7 +817,7 @@ namespace PathMaster
             GL.Translate(offset.X, offset.Y, offset.Z);
 
             // Offset 53 gets only its label, with no point or arrows.
-            if (offset_num != 53)
+            if (offset_num != Offsets.ZERO_OFFSET)
             {
                 GL.PointSize(6f);
                 GL.Color4(0.625f, 0.75f, 1f, 0.75f);
@@ -853,24 +853,24 @@ namespace PathMaster
             DrawOffset(machine.OffsetNum, machine.ActOffs);
             for (int i = 0; i < offset_changes.Count; i++)
             {
-                int num;
+                int offset_num;
                 Point6F offs;
                 // These entries resolve to the active number, which is already in drawed_ofsets,
                 // so they are skipped.
                 if (offset_changes[i].use_act_offs)
                 {
-                    num = machine.OffsetNum;
-                    offs = Offsets.Get(num);
+                    offset_num = machine.OffsetNum;
+                    offs = Offsets.Get(offset_num);
                 }
                 else
                 {
-                    num = offset_changes[i].offset_num;
-                    offs = Offsets.Get(num);
+                    offset_num = offset_changes[i].offset_num;
+                    offs = Offsets.Get(offset_num);
                 }
-                if (drawed_ofsets.Contains(num))
+                if (drawed_ofsets.Contains(offset_num))
                     continue;
-                DrawOffset(num, offs);
-                drawed_ofsets.Add(num);
+                DrawOffset(offset_num, offs);
+                drawed_ofsets.Add(offset_num);
             }
         }
         /// <summary>
@@ -1257,7 +1257,7 @@ namespace PathMaster
         /// The soft-limit box as DrawBox draws it: the bottom and top rectangles as one closed strip
         /// of ten points, then the three vertical edges the strip misses as point pairs.
         /// </summary>
-        static (float, float, float)[] cl(Point6F min, Point6F max)
+        static (float, float, float)[] SoftLimitBoxPoints(Point6F min, Point6F max)
         {
             return [
                 (min.X, min.Y, min.Z), (max.X, min.Y, min.Z), (max.X, max.Y, min.Z), (min.X, max.Y, min.Z), (min.X, min.Y, min.Z),

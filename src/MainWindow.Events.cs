@@ -217,7 +217,7 @@ namespace PathMaster
                         // In absolute mode, or while offset 53 is active, the typed value is a
                         // machine coordinate. That axis is replaced in a copy of abs, abs is
                         // updated, and the full six-axis point is sent to the controller.
-                        if (abs_coords || machine.OffsetNum == 53)
+                        if (abs_coords || machine.OffsetNum == Offsets.ZERO_OFFSET)
                         {
                             Point6F new_abs = abs;
                             new_abs[index] = cnum;
@@ -293,7 +293,7 @@ namespace PathMaster
             {
                 // false marks a user-initiated open. The watcher-driven reload in
                 // OnReloadTimerElapsed passes true instead.
-                File_OpenAsync(new string(open_file_dialog.FileName), false);
+                File_OpenAsync(open_file_dialog.FileName, false);
             }
             else
             {
@@ -505,8 +505,7 @@ namespace PathMaster
                 return;
             }
 
-            float value_fr;
-            value_fr = 1.0f - (float)(e.GetPosition(FeedRateBarGrid).Y / FeedRateBarGrid.ActualHeight);
+            float value_fr = 1.0f - (float)(e.GetPosition(FeedRateBarGrid).Y / FeedRateBarGrid.ActualHeight);
             value_fr *= 2.0f;
             // Rounding to one decimal and then clamping snaps the value to tenths and handles
             // drags above or below the bar.
@@ -651,10 +650,9 @@ namespace PathMaster
 
         private void GCode_TextBlock_MouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
         {
-            var scrollViewer = GCode_ScrollBar;
             // A positive Delta scrolls toward earlier lines. One notch of 120 moves the scroll bar
             // by 3.
-            scrollViewer.Value -= e.Delta / 40.0;
+            GCode_ScrollBar.Value -= e.Delta / 40.0;
         }
 
         private void GoToSafeZ_BtnClick(object sender, RoutedEventArgs e)
