@@ -662,7 +662,7 @@ namespace PathMaster
             // This guard is shared by the move buttons. Nothing happens unless conn_status is
             // Connected and power is on. st_zero_speed must also be set, any running program must
             // be paused, and st_waiting_data must be clear.
-            if (conn_status != CS.Connected || st_power_off)
+            if (conn_status != ConnectionStatus.Connected || st_power_off)
             {
                 return;
             }
@@ -714,7 +714,7 @@ namespace PathMaster
         {
             focus_rect.Focus();
 
-            if (conn_status != CS.Connected || st_power_off)
+            if (conn_status != ConnectionStatus.Connected || st_power_off)
             {
                 return;
             }
@@ -745,7 +745,7 @@ namespace PathMaster
         {
             focus_rect.Focus();
 
-            if (conn_status != CS.Connected || st_power_off)
+            if (conn_status != ConnectionStatus.Connected || st_power_off)
             {
                 return;
             }
@@ -773,7 +773,7 @@ namespace PathMaster
         {
             focus_rect.Focus();
 
-            if (conn_status != CS.Connected || st_power_off)
+            if (conn_status != ConnectionStatus.Connected || st_power_off)
             {
                 return;
             }

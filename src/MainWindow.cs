@@ -338,7 +338,7 @@ namespace PathMaster
         /// </summary>
         public static RemoteController active_controller = new();
         public static List<RemoteDevice> controllers_list = [];
-        public static CS conn_status = CS.NotConnected;
+        public static ConnectionStatus conn_status = ConnectionStatus.NotConnected;
         /// <summary>
         /// Calls ConnectTimerTick every 200 ms from the window's start until it closes.
         /// </summary>

@@ -175,16 +175,16 @@ namespace PathMaster
         }
 
         /// <summary>
-        /// Fills a DEVMODE through cn and returns its refresh rate, falling back to 60 whenever the
+        /// Fills a DEVMODE through EnumDisplaySettings and returns its refresh rate, falling back to 60 whenever the
         /// reported value is outside 24 to 240 Hz.
         /// </summary>
         private static int GetMonitorFreq()
         {
             DEVMODE dm = new DEVMODE();
-            // dm_size must be set before the call so the native side knows the record size.
-            dm.dm_size = (short)Marshal.SizeOf(typeof(DEVMODE));
+            // dmSize must be set before the call so the native side knows the record size.
+            dm.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
 
-            cn(null, -1, ref dm);
+            EnumDisplaySettings(null, -1, ref dm);
 
             int displayFrequency = dm.dmDisplayFrequency;
             if ((displayFrequency >= 24) && (displayFrequency <= 240))
@@ -198,7 +198,7 @@ namespace PathMaster
         /// EnumDisplaySettings: with mode -1 it fills dm with the display's current settings.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "EnumDisplaySettingsA")]
-        private static extern bool cn(string? device_name, int mode_num, ref DEVMODE dm);
+        private static extern bool EnumDisplaySettings(string? device_name, int mode_num, ref DEVMODE dm);
 
         /// <summary>
         /// GLU helpers bound from Glu32.dll; they work on the caller's column-major double arrays

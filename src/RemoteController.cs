@@ -505,7 +505,7 @@ namespace PathMaster
             update_ok = false;
             _update_retries = 0;
             update = true;
-            conn_status = CS.Updating;
+            conn_status = ConnectionStatus.Updating;
             SendUpdateCmd(Cmd.UpdateBegin, w => { w.Write(image.Length); w.Write(new Crc32().Hash(image, image.Length)); });
         }
 
@@ -551,7 +551,7 @@ namespace PathMaster
             _update_pending = null;
             update_ok = ok;
             _connected = false;
-            conn_status = CS.NotConnected;
+            conn_status = ConnectionStatus.NotConnected;
             update = false;
             UI.UpdateStatusLine();
         }

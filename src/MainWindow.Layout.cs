@@ -345,11 +345,11 @@ namespace PathMaster
 
             var serviceMenu = new MenuItem();
             menu.Items.Add(serviceMenu);
-            // Service items go to the handlers MenuItem_Click_10 to MenuItem_Click_13 as named.
-            AddMenuItem(serviceMenu, MenuItem_Click_10);
-            AddMenuItem(serviceMenu, MenuItem_Click_11);
-            AddMenuItem(serviceMenu, MenuItem_Click_12);
-            AddMenuItem(serviceMenu, MenuItem_Click_13);
+            // Service items: top view, perspective view, fit to screen and the default panel sizes.
+            AddMenuItem(serviceMenu, Menu_STV_Click);
+            AddMenuItem(serviceMenu, Menu_SPV_Click);
+            AddMenuItem(serviceMenu, Menu_FTS_Click);
+            AddMenuItem(serviceMenu, Menu_DefaultPanels_Click);
 
             var helpMenu = new MenuItem();
             menu.Items.Add(helpMenu);

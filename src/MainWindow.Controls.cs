@@ -237,7 +237,7 @@ namespace PathMaster
 			focus_rect.Focus();
 			// In absolute mode or with offset 53 the controller is told the new machine position;
 			// every axis except the chosen one is NaN.
-			if (abs_coords || machine.OffsetNum == 53)
+			if (abs_coords || machine.OffsetNum == Offsets.ZERO_OFFSET)
 			{
 				switch (((Button)sender).Name)
 				{
@@ -309,7 +309,7 @@ namespace PathMaster
 		private void SetDiv2_BtnClick(object sender, RoutedEventArgs e)
 		{
 			focus_rect.Focus();
-			if (abs_coords || machine.OffsetNum == 53)
+			if (abs_coords || machine.OffsetNum == Offsets.ZERO_OFFSET)
 			{
 				switch (((Button)sender).Name)
 				{

@@ -39,7 +39,7 @@ namespace PathMaster
         /// Each state carries an explicit number, so inserting or reordering members does not
         /// change the integer value of an existing state.
         /// </summary>
-        public enum CS
+        public enum ConnectionStatus
         {
             NotConnected = 0,
             Connected = 1,
@@ -178,19 +178,19 @@ namespace PathMaster
             /// Backing fields for X through C in the same order; Equals and GetHashCode read these
             /// fields directly rather than the properties.
             /// </summary>
-            private float et;
-            private float eu;
-            private float ev;
-            private float ew;
-            private float ex;
-            private float ey;
+            private float _x;
+            private float _y;
+            private float _z;
+            private float _a;
+            private float _b;
+            private float _c;
 
-            public float X { readonly get => et; set => et = value; }
-            public float Y { readonly get => eu; set => eu = value; }
-            public float Z { readonly get => ev; set => ev = value; }
-            public float A { readonly get => ew; set => ew = value; }
-            public float B { readonly get => ex; set => ex = value; }
-            public float C { readonly get => ey; set => ey = value; }
+            public float X { readonly get => _x; set => _x = value; }
+            public float Y { readonly get => _y; set => _y = value; }
+            public float Z { readonly get => _z; set => _z = value; }
+            public float A { readonly get => _a; set => _a = value; }
+            public float B { readonly get => _b; set => _b = value; }
+            public float C { readonly get => _c; set => _c = value; }
 
             /// <summary>
             /// Chains to the single-value constructor, so new Point6F() is the all-zero point, the
@@ -515,27 +515,21 @@ namespace PathMaster
             public static bool operator ==(Point6F left, Point6F right) => left.Equals(right);
 
             /// <summary>
-            /// Hashes each backing field with the same comparer Equals uses and folds them by
-            /// repeated multiply-and-add in field order, so equal points always hash alike and the
-            /// axis a value sits on affects the hash.
+            /// Hashes each backing field with float's own GetHashCode, as Equals compares them with
+            /// float's Equals, and folds them by repeated multiply-and-add in field order, so equal
+            /// points always hash alike and the axis a value sits on affects the hash.
             /// </summary>
             public override readonly int GetHashCode()
             {
-                int num = EqualityComparer<float>.Default.GetHashCode(et);
-                int num2 = EqualityComparer<float>.Default.GetHashCode(eu);
-                int num3 = EqualityComparer<float>.Default.GetHashCode(ev);
-                int num4 = EqualityComparer<float>.Default.GetHashCode(ew);
-                int num5 = EqualityComparer<float>.Default.GetHashCode(ex);
-                int num6 = EqualityComparer<float>.Default.GetHashCode(ey);
-                return (((((num * -1521134295 + num2) * -1521134295 + num3) * -1521134295 + num4) * -1521134295 + num5) * -1521134295) + num6;
+                return (((((_x.GetHashCode() * -1521134295 + _y.GetHashCode()) * -1521134295 + _z.GetHashCode()) * -1521134295 + _a.GetHashCode()) * -1521134295 + _b.GetHashCode()) * -1521134295) + _c.GetHashCode();
             }
 
             /// <summary>
             /// Only a boxed Point6F can be equal; any other type, including null, returns false.
             /// </summary>
-            public override readonly bool Equals(object? obj) => obj is Point6F && Equals((Point6F)obj);
+            public override readonly bool Equals(object? obj) => obj is Point6F other && Equals(other);
 
-            public readonly bool Equals(Point6F other) => EqualityComparer<float>.Default.Equals(et, other.et) && EqualityComparer<float>.Default.Equals(eu, other.eu) && EqualityComparer<float>.Default.Equals(ev, other.ev) && EqualityComparer<float>.Default.Equals(ew, other.ew) && EqualityComparer<float>.Default.Equals(ex, other.ex) && EqualityComparer<float>.Default.Equals(ey, other.ey);
+            public readonly bool Equals(Point6F other) => _x.Equals(other._x) && _y.Equals(other._y) && _z.Equals(other._z) && _a.Equals(other._a) && _b.Equals(other._b) && _c.Equals(other._c);
         }
 
         //  7/1/2016
@@ -908,7 +902,7 @@ namespace PathMaster
             /// Holds the record's own marshalled size, which the Win32 functions taking DEVMODE
             /// read to know its length.
             /// </summary>
-            public short dm_size;
+            public short dmSize;
             public short dmDriverExtra;
             public int dmFields;
 

@@ -245,9 +245,9 @@ namespace PathMaster
                 UI.UpdateStatusLine();
                 return;
             }
-            if (active_controller.last_receive_sw.ElapsedMilliseconds > 600 && conn_status == CS.Connected)
-                conn_status = CS.LossOfConnection;
-            if (conn_status is CS.NotConnected or CS.LossOfConnection or CS.IsBusy)
+            if (active_controller.last_receive_sw.ElapsedMilliseconds > 600 && conn_status == ConnectionStatus.Connected)
+                conn_status = ConnectionStatus.LossOfConnection;
+            if (conn_status is ConnectionStatus.NotConnected or ConnectionStatus.LossOfConnection or ConnectionStatus.IsBusy)
             {
                 if (NpcapInstalled())
                 {
@@ -258,17 +258,17 @@ namespace PathMaster
                     if (controllers_list.Count > 0)
                     {
                         if (!controllers_list[0].busy) ConnectTo(0);
-                        else conn_status = CS.IsBusy;
+                        else conn_status = ConnectionStatus.IsBusy;
                     }
                 }
                 else
                 {
-                    conn_status = CS.NpcapNotInstalled;
+                    conn_status = ConnectionStatus.NpcapNotInstalled;
                 }
             }
-            if (conn_status == CS.Connected)
+            if (conn_status == ConnectionStatus.Connected)
                 active_controller.SendPing();
-            if (conn_status == CS.Connected && need_to_send_settings)
+            if (conn_status == ConnectionStatus.Connected && need_to_send_settings)
             {
                 active_controller.SendSettings();
                 need_to_send_settings = false;
@@ -311,7 +311,7 @@ namespace PathMaster
             if (id < 0 || id >= controllers_list.Count) return;
             if (controllers_list[id] == active_controller.ConnectedTo()) return;
             if (active_controller.Connect(controllers_list[id]) < 0) return;
-            conn_status = CS.Connected;
+            conn_status = ConnectionStatus.Connected;
         }
 
         /// <summary>
@@ -322,8 +322,8 @@ namespace PathMaster
         private static void Disconnect()
         {
             if (active_controller.Disconnect() < 0) return;
-            if (conn_status == CS.LossOfConnection) return;
-            conn_status = CS.NotConnected;
+            if (conn_status == ConnectionStatus.LossOfConnection) return;
+            conn_status = ConnectionStatus.NotConnected;
         }
 
         #endregion
@@ -979,7 +979,7 @@ namespace PathMaster
             focus_rect.Focus();
             // Requires a connection, power on, an idle machine and at least one probe input
             // configured (0 means none).
-            if (conn_status != CS.Connected || st_power_off) return;
+            if (conn_status != ConnectionStatus.Connected || st_power_off) return;
             if (!st_zero_speed || (st_running && !st_paused) || (st_waiting_data)) return;
             if (MachineSettings.z_sensor_1_input == 0 && MachineSettings.z_sensor_2_input == 0 && MachineSettings.centerfinder_input == 0) return;
 
@@ -1028,7 +1028,7 @@ namespace PathMaster
         private void TProbe_BtnClick(object sender, RoutedEventArgs e)
         {
             focus_rect.Focus();
-            if (conn_status != CS.Connected || st_power_off) return;
+            if (conn_status != ConnectionStatus.Connected || st_power_off) return;
             if (!st_zero_speed || (st_running && !st_paused) || (st_waiting_data)) return;
             // Each probing step repeats the connection and idle checks used by AutoSetZ_BtnClick.
             ToolProbeHandler();

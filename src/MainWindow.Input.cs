@@ -702,17 +702,17 @@ namespace PathMaster
         /// <summary>
         /// These plotter context-menu entries forward to the matching view buttons.
         /// </summary>
-        private void MenuItem_Click_10(object sender, RoutedEventArgs e)
+        private void Menu_STV_Click(object sender, RoutedEventArgs e)
         {
             Btn_STV_Click(sender, e);
         }
 
-        private void MenuItem_Click_11(object sender, RoutedEventArgs e)
+        private void Menu_SPV_Click(object sender, RoutedEventArgs e)
         {
             Btn_SPV_Click(sender, e);
         }
 
-        private void MenuItem_Click_12(object sender, RoutedEventArgs e)
+        private void Menu_FTS_Click(object sender, RoutedEventArgs e)
         {
             Btn_FTS_Click(sender, e);
         }
@@ -723,7 +723,7 @@ namespace PathMaster
         /// height below it the panel row gets 620 of 1020 units and the bottom area, control blocks
         /// and F keys, 340 + 60. The timer is started just as after a resize.
         /// </summary>
-        private void MenuItem_Click_13(object sender, RoutedEventArgs e)
+        private void Menu_DefaultPanels_Click(object sender, RoutedEventArgs e)
         {
             MainGrid.ColumnDefinitions[0].Width = new GridLength(460, GridUnitType.Star);
             MainGrid.ColumnDefinitions[2].Width = new GridLength(1080, GridUnitType.Star);
@@ -927,7 +927,7 @@ namespace PathMaster
         /// </summary>
         private void PC_Power_BtnClick(object sender, RoutedEventArgs e)
         {
-            if (conn_status == CS.Updating)
+            if (conn_status == ConnectionStatus.Updating)
             {
                 return;
             }
@@ -1165,7 +1165,7 @@ namespace PathMaster
 
                 ToolChangeConfirm_Btn.Visibility = Visibility.Collapsed;
 
-                if (conn_status != CS.Connected || st_power_off)
+                if (conn_status != ConnectionStatus.Connected || st_power_off)
                 {
                     return;
                 }
