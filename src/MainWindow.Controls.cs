@@ -115,27 +115,27 @@ namespace PathMaster
 
 		private void TextBox_LostFocus(object sender, RoutedEventArgs e)
 		{
-			if (sender is not TextBox inter)
+			if (sender is not TextBox text_box)
 				return;
 			// The result of TryParse is discarded, so text that does not parse commits 0; it is
 			// parsed with the ic culture after cleaning.
-			_ = float.TryParse(Formatter.Clean_FPText(inter.Text), NumberStyles.Float, ic, out float val);
+			_ = float.TryParse(Formatter.Clean_FPText(text_box.Text), NumberStyles.Float, ic, out float val);
 
-			if (inter == FR_Override_TBox)
+			if (text_box == FR_Override_TBox)
 				Update_FROFields(val / 100f);
-			if (inter == SP_Override_TBox)
+			if (text_box == SP_Override_TBox)
 				Update_SPOFields(val / 100f);
-			if (inter == FR_F_TBox)
+			if (text_box == FR_F_TBox)
 			{
 				machine.FeedrateVal = val;
 				UI.UpdateFROBlock();
 			}
-			if (inter == SP_S_TBox)
+			if (text_box == SP_S_TBox)
 			{
 				machine.SpindleVal = val;
 				UI.UpdateSPOBlock();
 			}
-			if (inter == T_ToolN_TBox)
+			if (text_box == T_ToolN_TBox)
 			{
 				// The cast truncates the parsed value, and tool length compensation is switched
 				// before the tool and tools-page views read it.
@@ -147,22 +147,22 @@ namespace PathMaster
 
 			// The coordinate boxes assign nothing here; they only trigger a refresh of coordinates
 			// and offsets.
-			if (inter == X_Coord || inter == Y_Coord || inter == Z_Coord || inter == A_Coord || inter == B_Coord || inter == C_Coord)
+			if (text_box == X_Coord || text_box == Y_Coord || text_box == Z_Coord || text_box == A_Coord || text_box == B_Coord || text_box == C_Coord)
 			{
 				UI.UpdateCoords();
 				UI.OffsetsPageUpdateAll();
 			}
 
 			// Clears the select-all left by a double-click.
-			inter.SelectionLength = 0;
+			text_box.SelectionLength = 0;
 			Update3D();
 		}
 
 
 		private void TextBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			if (sender is TextBox inter)
-				inter.SelectAll();
+			if (sender is TextBox text_box)
+				text_box.SelectAll();
 		}
 
 
