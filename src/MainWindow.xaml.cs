@@ -175,8 +175,8 @@ namespace PathMaster
         }
 
         /// <summary>
-        /// Fills a DEVMODE through EnumDisplaySettings and returns its refresh rate, falling back to 60 whenever the
-        /// reported value is outside 24 to 240 Hz.
+        /// Fills a DEVMODE through EnumDisplaySettings and returns its refresh rate, falling back
+        /// to 60 whenever the reported value is outside 24 to 240 Hz.
         /// </summary>
         private static int GetMonitorFreq()
         {
